@@ -19,6 +19,7 @@ namespace TaskFlow {
         /// Keeps Assignee equal to the first normalised name, or empty when there is none, so both
         /// fields stay consistent.
         /// </summary>
+        public static void Set(Card card, params string[] people) { Set(card, (System.Collections.Generic.IEnumerable<string>)people); }
         public static void Set(Card card, System.Collections.Generic.IEnumerable<string> people) {
             card.Assignees = people.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim())
                                     .Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();

@@ -116,7 +116,7 @@ namespace TaskFlow {
                             detail.Show(); Application.DoEvents();
                             Labels(detail); Save(detail, Path.Combine(dir, host ? "editor-server.png" : "editor-member.png")); detail.Close();
                         }
-                        using (PeopleSettingsForm people = new PeopleSettingsForm(main.State, settings.Name)) {
+                        using (PeopleSettingsForm people = new PeopleSettingsForm(main.State, settings.Name, null, r => main.Execute(r), true)) {
                             people.Show();
                             TabControl tabs = All(people).OfType<TabControl>().Single();
                             for (int tab = 0; tab < tabs.TabPages.Count; tab++) {

@@ -188,7 +188,7 @@ namespace TaskFlow
             // so the click is never swallowed.
             if (m.Msg != 0x0201 && m.Msg != 0x0204) return false;
             Control clicked = Control.FromHandle(m.HWnd);
-            if (clicked == null || clicked is TextBoxBase || clicked is ComboBox || clicked is ButtonBase || clicked is ScrollBar || clicked is SlimScroll || clicked is TinyScroll) return false;
+            if (clicked == null || clicked is TextBoxBase || clicked is ComboBox || clicked is ButtonBase || clicked is ScrollBar || clicked is SlimScroll) return false;
             Form form = clicked.FindForm();
             if (form == null) return false;
             Control active = form;
