@@ -4,7 +4,7 @@ namespace TaskFlow {
   /// <summary>
   /// The button appears only while the text box holds more lines than it can show.
   /// </summary>
-  readonly InputField field;[DllImport("user32.dll")]static extern IntPtr SendMessage(IntPtr h,int message,IntPtr w,IntPtr l);public bool HasOverflow{get;private set;}
+  readonly InputField field;public bool HasOverflow{get;private set;}
   public ExpandAction(InputField target,Form owner,string caption){ field=target; IconName="expand"; Text=""; Size=new Size(22,22); BackColor=Theme.Selected; ForeColor=Theme.Ink; Radius=5; AccessibleName=caption+" — böyüt";
    // The input is narrowed by 20 pixels so the 22 pixel button in the corner does not cover text.
    Anchor=AnchorStyles.Bottom|AnchorStyles.Right; Location=new Point(target.Width-25,target.Height-25); target.Input.Width-=20; target.Controls.Add(this); BringToFront();
@@ -16,6 +16,6 @@ namespace TaskFlow {
   /// Before the handle exists, wrapped lines cannot be counted, so hard line breaks are used
   /// instead; for example 5 lines at 17 pixels is 85, which overflows a 60 pixel box.
   /// </summary>
-  public void RefreshOverflow(){ if(field.Input.IsDisposed)return; int lines=field.Input.IsHandleCreated?(int)SendMessage(field.Input.Handle,0xBA,IntPtr.Zero,IntPtr.Zero):field.Input.Lines.Length; int visibleHeight=TextRenderer.MeasureText("Ag",field.Input.Font,Size.Empty,TextFormatFlags.NoPadding).Height; HasOverflow=lines*Math.Max(1,visibleHeight)>field.Input.ClientSize.Height; Visible=HasOverflow; }
+  public void RefreshOverflow(){ if(field.Input.IsDisposed)return; int lines=field.Input.IsHandleCreated?field.Input.GetLineFromCharIndex(field.Input.TextLength)+1:field.Input.Lines.Length; int visibleHeight=TextRenderer.MeasureText("Ag",field.Input.Font,Size.Empty,TextFormatFlags.NoPadding).Height; HasOverflow=lines*Math.Max(1,visibleHeight)>field.Input.ClientSize.Height; Visible=HasOverflow; }
  }
 }

@@ -144,8 +144,6 @@ namespace TaskFlow
     }
     public class ReadableTextBox : TextBox
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SendMessage")]
-        static extern IntPtr SendMessage(IntPtr handle, int message, IntPtr w, IntPtr l);
         event EventHandler viewChanged; public event EventHandler ViewChanged { add { viewChanged += value; } remove { viewChanged -= value; } }
         public ReadableTextBox() { AutoSize = false; }
         protected override void WndProc(ref Message m)
@@ -157,10 +155,9 @@ namespace TaskFlow
                 // The wheel delta is the signed high word of WParam; the cast to short restores
                 // its sign, so 120 per notch upward and -120 per notch downward.
                 int delta = unchecked((short)((long)m.WParam >> 16));
-                // EM_GETLINECOUNT and EM_GETFIRSTVISIBLELINE give the total and first visible
-                // line, used to tell whether the wheel can still move the text.
-                int lines = (int)SendMessage(Handle, 0xBA, IntPtr.Zero, IntPtr.Zero);
-                int first = (int)SendMessage(Handle, 0xCE, IntPtr.Zero, IntPtr.Zero);
+                // The total and the first visible line tell whether the wheel can still move the text.
+                int lines = GetLineFromCharIndex(TextLength) + 1;
+                int first = GetLineFromCharIndex(GetCharIndexFromPosition(new Point(1, 1)));
                 // Line height is measured on a tall accented capital and a descender, with a floor
                 // of 8 px so the row count below never divides by zero.
                 int lineHeight = Math.Max(8, TextRenderer.MeasureText("Əg", Font, Size.Empty, TextFormatFlags.NoPadding).Height);
@@ -168,15 +165,16 @@ namespace TaskFlow
                 int rows = Math.Max(1, ClientSize.Height / lineHeight);
                 bool up = delta > 0 && first > 0;
                 bool down = delta < 0 && first + rows < lines;
-                // EM_LINESCROLL moves by -delta / 40 lines, so one notch of 120 scrolls three
-                // lines up and one of -120 scrolls three lines down. ViewChanged is raised because
-                // the visible lines have moved.
-                if (up || down) { SendMessage(Handle, 0xB6, IntPtr.Zero, new IntPtr(-delta / 40)); if (viewChanged != null) viewChanged(this, EventArgs.Empty); return; }
+                // The view moves by -delta / 40 lines, so one notch of 120 scrolls three lines up
+                // and one of -120 scrolls three lines down: the caret goes to the new top line, or
+                // to the new bottom line when scrolling down, and the box scrolls it into view.
+                // ViewChanged is raised because the visible lines have moved.
+                if (up || down) { int top = Math.Max(0, first - delta / 40); SelectionStart = GetFirstCharIndexFromLine(Math.Min(lines - 1, up ? top : top + rows - 1)); ScrollToCaret(); if (viewChanged != null) viewChanged(this, EventArgs.Empty); return; }
                 // When the box can't scroll further in the wheel's direction, the wheel message
                 // goes to the nearest SmoothFlow ancestor so the surrounding view scrolls instead.
                 // The message is swallowed even when no such ancestor exists.
                 Control p = Parent; while (p != null && !(p is SmoothFlow)) p = p.Parent;
-                if (p != null && p.IsHandleCreated) SendMessage(p.Handle, 0x20A, m.WParam, m.LParam);
+                if (p != null) { var flow = (SmoothFlow)p; flow.ScrollTo(false, flow.ScrollOffset(false) - delta / 120 * 72); }
                 return;
             }
             base.WndProc(ref m);
