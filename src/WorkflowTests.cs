@@ -138,7 +138,7 @@ namespace TaskFlow
             check(migrated.SchemaVersion == 8 && migrated.Boards[0].Lists.Any(x => x.Kind == "review"), "legacy boards gain missing review column without losing existing columns");
             check(migrated.Boards[0].Cards[0].ListId == Workflow.LaneFor(migrated.Boards[0], "done").Id && Assignments.Has(migrated.Boards[0].Cards[0], "Loğman"), "legacy completion and single assignee migrate correctly");
             // Migration must leave both a .bak file and a versioned backup of the original file.
-            check(File.Exists(legacyFile + ".bak") && File.Exists(legacyFile + ".before-belririo-1.8.json"), "migration preserves original data in permanent backup");
+            check(File.Exists(legacyFile + ".bak") && File.Exists(legacyFile + ".before-ham-bal-1.8.json"), "migration preserves original data in permanent backup");
             int migratedRevision = migrated.Revision;
             // Opening the migrated file again must not migrate it a second time, so the revision
             // has to stay the same.
