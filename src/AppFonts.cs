@@ -44,11 +44,13 @@ public static class AppFonts {
     }
     /// <summary>
     /// Prefers the family named "Space Grotesk"; if none has that name, falls back to the first
-    /// loaded family.
+    /// loaded family. Mono's GDI+ (libgdiplus with Pango) cannot measure a font of a private
+    /// collection, so there the family is taken by name from fontconfig, where
+    /// AddFontMemResourceEx registered the same font.
     /// </summary>
     public static Font Create(float size, FontStyle style) {
         foreach (FontFamily font in collection.Families)
-            if (font.Name == "Space Grotesk") return new Font(font, size, style);
+            if (font.Name == "Space Grotesk") return Type.GetType("Mono.Runtime") == null ? new Font(font, size, style) : new Font(font.Name, size, style);
         return new Font(collection.Families[0], size, style);
     }
 }
