@@ -124,7 +124,8 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
    canvas.Palette=index; canvas.Invalidate(true);
    if(!preview) try{File.WriteAllText(Path.Combine(Program.DataDir,"appearance.json"),Json.Write(new Appearance{Palette=index}));}catch(Exception ex){Theme.Error(ex);}
   };
-  Action titleLayout=delegate{ heading.MaximumSize=new Size(Math.Max(220,hero.Width-420),0); tagRow.Top=heading.Bottom+2; tagRow.Width=Math.Max(200,hero.Width-440); int fy=tagRow.Bottom+14; mine.Top=searchBox.Top=addLane.Top=fy; mine.Left=searchBox.Right+12; addLane.Left=hero.Width-28-addLane.Width; hero.Height=fy+44+18; rename.Left=hero.Width-28-rename.Width; newCard.Left=rename.Left-12-newCard.Width; };
+  hero.Controls.Add(palette);
+  Action titleLayout=delegate{ heading.MaximumSize=new Size(Math.Max(220,hero.Width-420),0); tagRow.Top=heading.Bottom+2; tagRow.Width=Math.Max(200,hero.Width-440); int fy=tagRow.Bottom+14; mine.Top=searchBox.Top=addLane.Top=fy; mine.Left=searchBox.Right+12; addLane.Left=hero.Width-28-addLane.Width; hero.Height=fy+44+18; rename.Left=hero.Width-28-rename.Width; newCard.Left=rename.Left-12-newCard.Width; palette.Left=hero.Width-28-palette.Width; palette.Top=fy-6-palette.Height; };
   hero.Resize+=delegate{titleLayout();}; heading.TextChanged+=delegate{titleLayout();}; heading.SizeChanged+=delegate{titleLayout();}; Shown+=delegate{titleLayout();};
   columns=new SmoothFlow{Dock=DockStyle.Fill,AutoScroll=true,WrapContents=false,FlowDirection=FlowDirection.LeftToRight,Padding=new Padding(30,4,24,16),BackColor=Color.Transparent}; canvas.Controls.Add(columns); columns.BringToFront(); columns.Resize+=delegate{ResizeLanes();};
   InitializeBoardInteractions();
