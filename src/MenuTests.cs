@@ -32,6 +32,10 @@ namespace TaskFlow
             results.Add("PASS: themed context menu has readable colors");
 
             // The dark theme is applied to a window and its controls before it is first painted.
+            // That is the WH_CBT hook's work (UiAppearance.Start), and Mono has no window hooks:
+            // there the Idle sweep themes a new window just after it shows, so this holds on
+            // Windows only.
+            if (Type.GetType("Mono.Runtime") != null) return;
             UiAppearance.Set(true, false);
             // Starts white with a near-black label; after Show both must read as dark, proving the
             // theme ran before first paint.

@@ -295,8 +295,13 @@ public static int Run(string dir) {
   if (remote != null) {
    string staged = Updater.Download(remote, null);
    check(File.Exists(Path.Combine(staged, "marker.txt")), "downloaded and extracted");
-   // Apply to a copy so this process keeps its own folder.
-   Updater.Apply(new[] { "--apply-update", "0", staged, app, "nonexistent.exe" });
+   // Apply to a copy so this process keeps its own folder. It runs in a second process, as
+   // Launch hands it over: after copying it starts the missing program named last and ends on an
+   // error box, so the test waits for the copied files and then ends that process.
+   using (Process apply = Process.Start(Application.ExecutablePath, "--apply-update 0 \"" + staged + "\" \"" + app + "\" nonexistent.exe")) {
+    for (int wait = 0; wait < 300 && !(File.Exists(Path.Combine(app, "sound", "a.txt")) && File.ReadAllText(Path.Combine(app, "marker.txt")) == "new"); wait++) Thread.Sleep(100);
+    try { apply.Kill(); } catch { }
+   }
    check(File.ReadAllText(Path.Combine(app, "marker.txt")) == "new", "files replaced");
    check(File.ReadAllText(Path.Combine(app, "keep.txt")) == "mine", "other files kept");
    check(File.Exists(Path.Combine(app, "sound", "a.txt")), "subfolder copied");
