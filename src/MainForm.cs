@@ -265,7 +265,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   int top=56; var card=new RoundPanel{Surface=Color.White,Radius=26,Width=bw,Margin=new Padding(0,0,0,14),Tag="boardsCard"};
   var title=Theme.Label("Lövhələr",22,18,150,22,9,FontStyle.Bold); title.ForeColor=Theme.Muted; card.Controls.Add(title);
   var add=Theme.IconBtn("","plus",async()=>{string name=Theme.Ask(this,"Yeni lövhə","");if(name!=null)await Safe(new Request{Op="board",Text=name});},false);
-  add.SetBounds(bw-54,10,36,36); add.Tag="boardAdd"; add.AccessibleName="Yeni lövhə yarat"; card.Controls.Add(add); tips.SetToolTip(add,"Yeni lövhə yarat");
+  add.SetBounds(bw-54,10,36,36); add.Tag="boardAdd"; add.AccessibleName="Yeni lövhə yarat"; card.Controls.Add(add); add.BringToFront(); tips.SetToolTip(add,"Yeni lövhə yarat");
   int yy=56;
   foreach(Board x in State.Boards.Where(y=>!y.Archived))
   {
