@@ -132,7 +132,7 @@ public static void Launch(string stage) {
  Process.Start(startInfo);
 }
 
-static bool Writable(string dir) {
+internal static bool Writable(string dir) {
  try { string file = Path.Combine(dir, ".write-test-" + Guid.NewGuid().ToString("N")); File.WriteAllText(file, "x"); File.Delete(file); return true; }
  catch { return false; }
 }
@@ -167,7 +167,7 @@ public static int Apply(string[] args) {
  }
 }
 
-static void Copy(string from, string to) {
+internal static void Copy(string from, string to) {
  Directory.CreateDirectory(to);
  // Files are overwritten but never deleted, so files missing from the package stay in the target.
  foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
