@@ -259,7 +259,7 @@ namespace TaskFlow
             FormBorderStyle = FormBorderStyle.FixedToolWindow; ClientSize = new Size(420, 300); BackColor = Theme.Bg; Font = Theme.Font(10); Icon = Art.AppIcon;
             Controls.Add(Theme.Label("YENİ TAPŞIRIQ", 20, 16, 380, 30, 14, FontStyle.Bold));
             var tip = Theme.Label("Bu pəncərə X basana qədər açıq qalır.", 20, 50, 380, 24, 9, FontStyle.Regular); tip.ForeColor = Theme.Muted; Controls.Add(tip);
-            history = new ReadableTextBox { Location = new Point(20, 86), Size = new Size(380, 142), ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White, ForeColor = Theme.Ink, Font = Theme.Font(11), BorderStyle = BorderStyle.None }; history.AccessibleName = "Yeni təyinatlar"; Controls.Add(history);
+            history = new ReadableTextBox { Multiline = true, Location = new Point(20, 86), Size = new Size(380, 142), ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White, ForeColor = Theme.Ink, Font = Theme.Font(11), BorderStyle = BorderStyle.None }; history.AccessibleName = "Yeni təyinatlar"; Controls.Add(history);
             var open = Theme.IconBtn("Bildiriş panelini aç", "bell", delegate { if (inbox != null) inbox(); }, true); open.SetBounds(20, 246, 380, 38); Controls.Add(open);
             // Placed 18px in from the bottom-right corner of the primary screen's working area,
             // which keeps it clear of the taskbar.
