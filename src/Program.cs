@@ -236,18 +236,26 @@ namespace TaskFlow {
                         int shotCount = 0;
                         var launch = new Timer { Interval = 100 }; var snap = new Timer { Interval = 40 };
                         // The launch timer fires once and starts the snap timer before opening the
-                        // card, so the frames record the editor appearing.
-                        launch.Tick += delegate { launch.Stop(); snap.Start(); method.Invoke(preview, new object[] { preview.State.Boards[0], preview.State.Boards[0].Cards[0] }); };
+                        // card, so the frames record the editor appearing. The editor is modal, so
+                        // the preview closes once it has returned: Mono's ShowDialog still uses its
+                        // owner's handle after the dialog ends.
+                        launch.Tick += delegate { launch.Stop(); snap.Start(); method.Invoke(preview, new object[] { preview.State.Boards[0], preview.State.Boards[0].Cards[0] }); preview.Close(); };
                         snap.Tick += delegate {
+                            if (shotCount < 8) {
                             var bounds = new Rectangle(0, 0, Math.Min(1920, Screen.PrimaryScreen.Bounds.Width), Math.Min(1080, Screen.PrimaryScreen.Bounds.Height));
                             using (var bitmap = new Bitmap(bounds.Width, bounds.Height)) using (var graphics = Graphics.FromImage(bitmap)) { graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size); bitmap.Save(args[1] + ".open" + shotCount + ".png"); }
                             shotCount++;
-                            if (shotCount >= 8) {
+                            }
+                            // The editor is closed only once it is modal: Open first shows it to
+                            // prepare it, and one closed then is gone before its ShowDialog. After
+                            // the frames the timer slows down, as Mono's Application.DoEvents, which
+                            // Open calls then, returns only when no tick is due.
+                            if (shotCount >= 8) snap.Interval = 250;
+                            if (shotCount >= 8 && System.Linq.Enumerable.Any(System.Linq.Enumerable.Cast<Form>(Application.OpenForms), x => x is CardForm && x.Modal)) {
                                 snap.Stop();
                                 // The forms are copied to an array before closing, because closing
                                 // changes Application.OpenForms during the loop.
                                 foreach (var f in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<Form>(Application.OpenForms))) if (f is CardForm) f.Close();
-                                preview.Close();
                             }
                         };
                         launch.Start(); Application.Run(preview); return 0;
