@@ -256,6 +256,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   // Skips the full sidebar and column rebuild when nothing visible changed, so a 3-second poll
   // with no changes never rebuilds controls or resets scrolling.
   if(signature==lastSignature)return; lastSignature=signature;
+  foreach(var h in area.Controls.OfType<WorkspaceHeader>())h.Invalidate();
   boards.SuspendLayout();
   // The calendar is detached before the sidebar children are disposed so it survives and is reused
   // by RenderCalendar.

@@ -61,6 +61,12 @@ namespace TaskFlow
             check(reply.Ok && !reply.State.Boards[0].Archived && reply.State.Boards[0].Cards[0].TeamCommentAuthor == "Aysel",
                 "restore board recovers task and attribution");
 
+            var blank = new Card { Title = "Boş qeyd", ListId = board.Lists[0].Id, TeamComment = "" };
+            blank = ask("Aysel", new Request { Op = "save", BoardId = board.Id, Card = blank }).State.Boards[0].Cards.Find(x => x.Id == blank.Id);
+            blank.TeamComment = "Loğmanın qeydi";
+            reply = ask("Loğman", new Request { Op = "save", BoardId = board.Id, Card = blank });
+            check(reply.Ok && reply.State.Boards[0].Cards.Find(x => x.Id == blank.Id).TeamCommentAuthor == "Loğman", "an empty team note saved with a new card is left open to others");
+
             var alert = NotificationService.Chime();
             int peak = 0;
             double sum = 0;
