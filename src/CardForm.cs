@@ -425,7 +425,7 @@ public class CardForm : Form
             // Pending notes are sent with the same save request; the form closes only after the
             // save succeeds.
             await main.Execute(new() { Op = "save", BoardId = board.Id, Card = next, PendingNotes = pendingNotes.ToList() });
-            Close();
+            Enabled = true; Close();
         }
         catch (Exception ex) { Theme.Error(ex); } finally { if (!IsDisposed) Enabled = true; }
     }

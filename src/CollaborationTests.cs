@@ -211,6 +211,10 @@ namespace TaskFlow {
                 using (CardForm create = new CardForm(main, board, new Card { ListId = board.Lists[0].Id })) {
                     create.Show(); Application.DoEvents();
                     Check(!System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<TaskChatPanel>(All(create))) && !System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<UploadZone>(All(create))), "new task hides chat and upload until first save");
+                    System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<TextBox>(All(create)), x => x.AccessibleName == "Tapşırığın başlığı").Text = "Yeni tapşırıq";
+                    System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<Button>(All(create)), x => x.Text == "Yadda saxla").PerformClick();
+                    DateTime closing = DateTime.UtcNow.AddSeconds(8); while (create.Visible && DateTime.UtcNow < closing) { Application.DoEvents(); Thread.Sleep(5); }
+                    Check(!create.Visible && main.State.Boards[0].Cards.Count == 2, "saving a new task stores it and closes its editor");
                     create.Close();
                 }
                 // Only assigned when still null, so a handler set earlier is kept.
