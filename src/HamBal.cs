@@ -262,7 +262,7 @@ public class Store
                     // A client that sends no team comment keeps the stored one rather than
                     // clearing it.
                     if (old != null && c.TeamComment == null) c.TeamComment = old.TeamComment;
-                    if ((c.TeamComment ?? "") != ((old == null ? null : old.TeamComment) ?? ""))
+                    if ((c.TeamComment ?? "") != (old == null ? "" : old.TeamComment ?? ""))
                     {
                         // Only the author of an existing team comment may change it; an empty
                         // author lets anyone take it over.
