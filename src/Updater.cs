@@ -202,7 +202,8 @@ static void Prompt(Form owner, UpdateManifest manifest) {
  if (shown || owner.IsDisposed) return;
  // This stays set while the dialog is open, so ticks during that time do nothing.
  shown = true;
- using (UpdateForm dialog = new UpdateForm(manifest)) dialog.ShowDialog(owner);
+ // The dialog closes with OK once the helper has started; the program exits after the dialog's own loop has ended.
+ using (UpdateForm dialog = new UpdateForm(manifest)) if (dialog.ShowDialog(owner) == DialogResult.OK) Application.Exit();
  shown = false;
 }
 }
@@ -244,8 +245,8 @@ void Start() {
    // The value is clamped to 0–100 because ProgressBar throws outside its range.
    string folder = Updater.Download(manifest, delegate(int p) { try { BeginInvoke(new Action(delegate { bar.Value = Math.Max(0, Math.Min(100, p)); status.Text = "Yüklənir… " + p + "%"; })); } catch { } });
    Updater.Launch(folder);
-   // Busy is cleared first; otherwise OnFormClosing would cancel the exit.
-   BeginInvoke(new Action(delegate { busy = false; Application.Exit(); }));
+   // Busy is cleared first; otherwise OnFormClosing would cancel the close.
+   BeginInvoke(new Action(delegate { busy = false; DialogResult = DialogResult.OK; }));
   } catch (Exception ex) {
    // On failure the buttons come back, so the user can retry or close.
    try { BeginInvoke(new Action(delegate { busy = false; bar.Visible = false; status.Text = ex.Message; now.Enabled = later.Enabled = true; })); } catch { }
