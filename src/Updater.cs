@@ -202,7 +202,8 @@ static void Prompt(Form owner, UpdateManifest manifest) {
  if (shown || owner.IsDisposed) return;
  // This stays set while the dialog is open, so ticks during that time do nothing.
  shown = true;
- // The dialog closes with OK once the helper has started; the program exits after the dialog's own loop has ended.
+ // The dialog closes with OK once the helper has started; the program exits after the dialog's
+ // own loop has ended.
  using (UpdateForm dialog = new UpdateForm(manifest)) if (dialog.ShowDialog(owner) == DialogResult.OK) Application.Exit();
  shown = false;
 }
