@@ -84,9 +84,10 @@ namespace TaskFlow {
                     button.PerformClick();
                     Check(clicks == 1, "rounded button still responds to click", results);
                     // Resizing to 210x52 must rebuild the region; a stale 160x44 region would
-                    // leave the new bottom-right pixel unchecked against the new size.
+                    // leave out the new right part, whose middle is checked as well.
                     button.Size = new System.Drawing.Size(210, 52);
                     Check(button.Region != null
+                        && button.Region.IsVisible(button.Width - 12, button.Height / 2)
                         && !button.Region.IsVisible(0, 0)
                         && !button.Region.IsVisible(button.Width - 1, button.Height - 1),
                         "button clipping updates after resizing", results);

@@ -187,6 +187,11 @@ namespace TaskFlow {
                     TextBox input = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<TextBox>(All(editor)), x => x.AccessibleName == "Çat mesajı"); input.Text = "@Nə"; input.SelectionStart = input.Text.Length; input.SelectedText = "r"; input.SelectionStart = input.Text.Length; typeof(TaskChatPanel).GetMethod("Suggest", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<TaskChatPanel>(All(editor))), null);
                     Application.DoEvents();
                     Check(System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<ListBox>(All(editor)), x => x.AccessibleName == "İşarələnəcək əməkdaşlar").Items.Count == 1, "typing @ searches current employee display names");
+                    // A bare "@" lists every member; Down is sent as a key press and release, and
+                    // the release must not rebuild the list back to its first entry.
+                    ListBox mentions = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<ListBox>(All(editor)), x => x.AccessibleName == "İşarələnəcək əməkdaşlar"); input.Text = "@"; input.SelectionStart = 1; typeof(TaskChatPanel).GetMethod("Suggest", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<TaskChatPanel>(All(editor))), null);
+                    foreach (string key in new[] { "OnKeyDown", "OnKeyUp" }) typeof(Control).GetMethod(key, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(input, new object[] { new KeyEventArgs(Keys.Down) });
+                    Check(mentions.Items.Count > 1 && mentions.SelectedIndex == 1, "Down moves to the next mention suggestion");
                     input.Text = "Hazırdır"; Button send = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<Button>(All(editor)), x => x.Text == "Göndər");
                     // A new Windows Forms context is installed before the click, so the async send
                     // continues on this thread while the loop below pumps messages.

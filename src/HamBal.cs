@@ -455,15 +455,15 @@ public sealed class Server : IDisposable
                     if (!Json.Read<Dictionary<string, object>>(raw).ContainsKey("Protocol")) req.Protocol = 0;
                     long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     // Requests over 120 seconds apart from this clock are refused; the seen list
-                    // covers 180 seconds, longer than that window, so a replayed id is always
-                    // still remembered.
+                    // keeps an id for 180 seconds past its request time, longer than that window,
+                    // so a replayed id is always still remembered.
                     if (Math.Abs(now - req.Time) > 120) throw new Exception("Kompüterlərin saatını yoxlayın.");
                     lock (seen)
                     {
                         foreach (var key in seen.Where(x => now - x.Value > 180).Select(x => x.Key).ToArray()) seen.Remove(key);
                         // Each request id is accepted once; an empty id is refused.
                         if (string.IsNullOrEmpty(req.Id) || seen.ContainsKey(req.Id)) throw new Exception("Təkrar sorğu.");
-                        seen[req.Id] = now;
+                        seen[req.Id] = req.Time;
                     }
                     try { access.Verify(req); }
                     catch (Exception ex) { writer.WriteLine(cipher.Seal(Json.Write(new Reply { Protocol = 8, Error = ex.Message }))); return; }

@@ -229,8 +229,8 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
  }
  /// <summary>
  /// Builds a text fingerprint of everything Render draws: the board, its lanes and cards, all board
- /// titles, members, profiles and calendar dates. If a field shown on screen is missing here,
- /// changes to it are not displayed until something else changes.
+ /// titles and open-task counts, members, profiles and calendar dates. If a field shown on screen is
+ /// missing here, changes to it are not displayed until something else changes.
  /// </summary>
  string RenderSignature(Board b)
  {
@@ -241,7 +241,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
    s.Append('\n').Append(c.Id).Append(':').Append(c.Version).Append(':').Append(c.Title).Append(':').Append(c.ListId).Append(':').Append(c.Order).Append(':').Append(c.Due)
     .Append(':').Append(c.Priority).Append(':').Append(c.Complete).Append(':').Append(string.Join(",",Assignments.Names(c))).Append(':')
     .Append(c.Comments==null?0:c.Comments.Count).Append(':').Append(c.Progress==null?"":string.Join(",",c.Progress.Select(x=>x.Key+"="+x.Value))).Append(':').Append(c.Working==null?"":string.Join(",",c.Working));
-  foreach(Board bb in State.Boards) s.Append('\n').Append(bb.Id).Append(bb.Title).Append(bb.Archived);
+  foreach(Board bb in State.Boards) s.Append('\n').Append(bb.Id).Append(bb.Title).Append(bb.Archived).Append(bb.Cards.Count(c=>!c.Complete));
   s.Append("\nM:").Append(string.Join(",",State.Members));
   // Photos are compared by length only, so a replaced photo of identical byte length does not
   // trigger a re-render.

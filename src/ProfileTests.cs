@@ -49,6 +49,7 @@ public static class ProfileTests
    Check(snap.Ok && People.Find(snap.State,"Aysel").Photo==photo,"profile and status sync to another network client");}
   r=Send("Aysel",new Request{Op="personStatus",Text=""});
   Check(!People.Active(People.Find(r.State,"Aysel")),"status can be deleted immediately");
+  Check(Send("aysel",new Request{Op="personStatus",Text=""}).Ok,"own status is edited when the name differs only in letter case");
   // The shared directory is loaded from the snapshot taken before the status was deleted, which is
   // why HasStatus is still expected to be true.
   People.Use(loaded);
@@ -60,6 +61,10 @@ public static class ProfileTests
    // Pixel (32,4) lies on the ring just inside the 2px inset. Green below 220 means something
    // other than white was drawn there.
    Check(b.GetPixel(32,4).G<220,"active status paints colored ring around photo");}
+  // A photo replaced in the same profile object is drawn anew once Use runs on that workspace again.
+  var blue=Path.Combine(dir,"profile-photo-blue.png"); using(var b=new Bitmap(40,40)){using(var g=Graphics.FromImage(b))g.Clear(Color.RoyalBlue);b.Save(blue);}
+  People.Find(loaded,"Aysel").Photo=People.PreparePhoto(blue); People.Use(loaded);
+  using(var b=new Bitmap(64,64)){using(var g=Graphics.FromImage(b))People.Paint(g,new Rectangle(2,2,60,60),"Aysel"); Check(b.GetPixel(32,32).B>140,"a photo changed in place replaces the cached avatar");}
   var sounds=NoticeSounds.Choices(); Check(sounds.Count==8,"all eight supplied notification sounds packaged");
   // Load throws on a file that is not a valid WAV, so reaching the next line is the actual check.
   foreach(var s in sounds) using(var player=new System.Media.SoundPlayer(NoticeSounds.Resolve(s.File))) player.Load();

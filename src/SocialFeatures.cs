@@ -30,6 +30,11 @@ namespace TaskFlow
         /// eviction.
         /// </summary>
         static readonly Dictionary<string, Bitmap> photos = new Dictionary<string, Bitmap>();
+        /// <summary>
+        /// The photo string each cached bitmap was decoded from, so a profile changed in place is
+        /// still seen as changed.
+        /// </summary>
+        static readonly Dictionary<string, string> photoSources = new Dictionary<string, string>();
 
         public static MemberProfile Find(Workspace w, string member)
         {
@@ -49,7 +54,7 @@ namespace TaskFlow
                 // only in case is evicted and decoded again.
                 var a = current.FirstOrDefault(p => p.Member == key);
                 var b = next.FirstOrDefault(p => p.Member == key);
-                if (b == null || a == null || a.Photo != b.Photo)
+                if (b == null || a == null || photoSources[key] != b.Photo)
                 {
                     photos[key].Dispose();
                     photos.Remove(key);
@@ -141,7 +146,7 @@ namespace TaskFlow
                 {
                     // Copying into a new Bitmap lets the stream and source image be disposed while
                     // the cached copy stays usable.
-                    try { using (var ms = new MemoryStream(Convert.FromBase64String(profile.Photo))) using (var img = Image.FromStream(ms)) photo = new Bitmap(img); photos[member] = photo; } catch { }
+                    try { using (var ms = new MemoryStream(Convert.FromBase64String(profile.Photo))) using (var img = Image.FromStream(ms)) photo = new Bitmap(img); photos[member] = photo; photoSources[member] = profile.Photo; } catch { }
                 }
                 if (photo != null)
                 {
@@ -189,8 +194,8 @@ namespace TaskFlow
         {
             if (!w.Members.Any(x => string.Equals(x, actor, StringComparison.OrdinalIgnoreCase))) throw new Exception("Əvvəlcə komandaya qoşulun.");
             string target = string.IsNullOrEmpty(r.Target) ? actor : r.Target;
-            // Unlike the actor check, this membership test is case-sensitive.
-            if (!w.Members.Contains(target)) throw new Exception("Əməkdaş tapılmadı.");
+            // Like the actor check, the target matches ignoring case and takes the stored spelling.
+            target = w.Members.FirstOrDefault(x => string.Equals(x, target, StringComparison.OrdinalIgnoreCase)); if (target == null) throw new Exception("Əməkdaş tapılmadı.");
             if (!isHost && !string.Equals(target, actor, StringComparison.OrdinalIgnoreCase)) throw new Exception("Yalnız öz profilinizi dəyişə bilərsiniz.");
             if (w.Profiles == null) w.Profiles = new List<MemberProfile>();
             MemberProfile p = Find(w, target);

@@ -57,7 +57,7 @@ namespace TaskFlow
             Controls.Add(suggestions); suggestions.BringToFront();
             suggestions.MouseClick += delegate { InsertMention(); };
             input.TextChanged += delegate { Suggest(); };
-            input.KeyUp += delegate { Suggest(); };
+            input.KeyUp += delegate(object sender, KeyEventArgs e) { if (!(suggestions.Visible && (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down))) Suggest(); };
             input.KeyDown += delegate(object sender, KeyEventArgs e)
             {
                 // Up and Down move within the list, clamped to its bounds, and are suppressed so

@@ -33,9 +33,9 @@ namespace TaskFlow {
                 }
                 lane = new Lane { Title = Label(role), Kind = role };
                 // Kanban lifecycle order: To do, In progress, QA and waiting are work stages;
-                // Done is terminal. A newly created review/wait lane belongs immediately before Done.
+                // Done is terminal. A newly created work-stage lane belongs immediately before Done.
                 int index = board.Lists.FindIndex(x => x.Kind == "done");
-                if ((role == "review" || role == "waiting") && index >= 0) board.Lists.Insert(index, lane); else board.Lists.Add(lane);
+                if (role != "done" && index >= 0) board.Lists.Insert(index, lane); else board.Lists.Add(lane);
             }
             return lane;
         }
