@@ -58,7 +58,7 @@ namespace TaskFlow {
                     form.Controls.Add(canvas);
                     int clicks = 0;
                     var button = new ProbeButton {
-                        Text = "Yoxlama", BackColor = Theme.Blue, ForeColor = System.Drawing.Color.White,
+                        Text = "Yoxlama", BackColor = Theme.Lime, ForeColor = System.Drawing.Color.White,
                         Location = new System.Drawing.Point(30, 48), Size = new System.Drawing.Size(160, 44),
                         Font = Theme.Font(9f)
                     };

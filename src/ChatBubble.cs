@@ -92,7 +92,7 @@ namespace TaskFlow
                 LinkColor = UiAppearance.Dark ? Color.FromArgb(130, 165, 255) : Color.FromArgb(40, 100, 230),
                 AccessibleName = "Mesaj mətni"
             };
-            text.ActiveLinkColor = Theme.Blue;
+            text.ActiveLinkColor = Theme.Lime;
             text.VisitedLinkColor = UiAppearance.Dark ? Color.FromArgb(130, 165, 255) : Color.FromArgb(40, 100, 230);
             text.DisabledLinkColor = Theme.Muted;
             text.Links.Clear();

@@ -479,7 +479,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   columns.DragLeave += delegate{laneMarker=-1;columns.Invalidate();};
   columns.Paint+=delegate(object s,PaintEventArgs e)
   {
-   if(laneMarker>=0)using(Pen pen=new Pen(Theme.Blue,3))e.Graphics.DrawLine(pen,laneMarker,12,laneMarker,Math.Max(20,columns.ClientSize.Height-25));
+   if(laneMarker>=0)using(Pen pen=new Pen(Theme.Lime,3))e.Graphics.DrawLine(pen,laneMarker,12,laneMarker,Math.Max(20,columns.ClientSize.Height-25));
   };
   DragVisual.Scroll=ScrollDuringDrag;
   DragVisual.Finished=delegate
@@ -534,7 +534,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   int markerY=-1;
   flow.Paint+=delegate(object s,PaintEventArgs e)
   {
-   if(markerY>=0)using(Pen p=new Pen(Theme.Blue,3)){e.Graphics.DrawLine(p,3,markerY,flow.ClientSize.Width-5,markerY);e.Graphics.FillEllipse(SystemBrushes.Highlight,0,markerY-3,6,6);}
+   if(markerY>=0)using(Pen p=new Pen(Theme.Lime,3)){e.Graphics.DrawLine(p,3,markerY,flow.ClientSize.Width-5,markerY);e.Graphics.FillEllipse(SystemBrushes.Highlight,0,markerY-3,6,6);}
   };
   DragEventHandler change=delegate(object s,DragEventArgs e)
   {

@@ -96,7 +96,7 @@ public class MoCalendar : Control {
     /// </summary>
     private int Hit(Point p){for(int i=0;i<42;i++) if(Cell(i).Contains(p))return i;return -1;}
     private void DrawNav(Graphics g,Rectangle r,bool left,bool active){
-        using(SolidBrush b=new SolidBrush(active?Theme.Blue:UiAppearance.Background(Color.FromArgb(246,247,246)))) g.FillEllipse(b,r);
+        using(SolidBrush b=new SolidBrush(active?Theme.Lime:UiAppearance.Background(Color.FromArgb(246,247,246)))) g.FillEllipse(b,r);
         int cx=r.X+r.Width/2,cy=r.Y+r.Height/2,d=left?1:-1;
         using(Pen p=new Pen(active?Theme.Ink:UiAppearance.Text(Theme.Ink),1.8f){StartCap=LineCap.Round,EndCap=LineCap.Round,LineJoin=LineJoin.Round})
             g.DrawLines(p,new[]{new Point(cx+2*d,cy-5),new Point(cx-2*d,cy),new Point(cx+2*d,cy+5)});
@@ -114,16 +114,16 @@ public class MoCalendar : Control {
             DateTime date=First.AddDays(i); Rectangle r=Cell(i),circle=new Rectangle(r.X+3,r.Y,34,34);
             // Days from the previous or next month are drawn grey.
             bool active=date==selected; Color fore=date.Month==month.Month?Theme.Ink:Color.FromArgb(150,158,162);
-            if(active)Art.Fill(g,circle,17,Theme.Blue);
+            if(active)Art.Fill(g,circle,17,Theme.Lime);
             else if(i==hover)Art.Fill(g,circle,17,Color.FromArgb(246,247,246));
-            if(date==DateTime.Today && !active) Art.Stroke(g,new RectangleF(circle.X+.5f,circle.Y+.5f,circle.Width-1,circle.Height-1),17,Theme.Blue,1.4f);
+            if(date==DateTime.Today && !active) Art.Stroke(g,new RectangleF(circle.X+.5f,circle.Y+.5f,circle.Width-1,circle.Height-1),17,Theme.Lime,1.4f);
             Action<Graphics,string,Font,Rectangle,Color,TextFormatFlags> drawCell=active?(Action<Graphics,string,Font,Rectangle,Color,TextFormatFlags>)UiText.Accent:UiText.Draw;
             drawCell(g,date.Day.ToString(),Theme.Font(10,active?FontStyle.Bold:FontStyle.Regular),r,active?Theme.Ink:fore,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
         }
         Rectangle today=new Rectangle(19,316,294,34); bool todayHover=hoverToday==1;
-        if(todayHover)Art.Fill(g,today,17,Theme.Blue); else Art.Fill(g,today,17,Theme.Selected);
+        if(todayHover)Art.Fill(g,today,17,Theme.Lime); else Art.Fill(g,today,17,Theme.Selected);
         if(todayHover)UiText.Accent(g,"Bu gün · "+DateTime.Today.ToString("dd.MM.yyyy"),Theme.Font(9,FontStyle.Bold),today,Theme.Ink,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
-        else UiText.Draw(g,"Bu gün · "+DateTime.Today.ToString("dd.MM.yyyy"),Theme.Font(9,FontStyle.Bold),today,Theme.Blue,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
+        else UiText.Draw(g,"Bu gün · "+DateTime.Today.ToString("dd.MM.yyyy"),Theme.Font(9,FontStyle.Bold),today,Theme.Lime,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
         Art.Stroke(g,new RectangleF(.5f,.5f,Width-2,Height-2),22,Theme.Line,1);
     }
     private int hoverNav,hoverToday;

@@ -108,7 +108,7 @@ namespace TaskFlow
         }
         void Nav(Graphics g, Rectangle r, bool left, bool active)
         {
-            using (var fill = new SolidBrush(active ? Theme.Blue : UiAppearance.Background(Color.FromArgb(246, 247, 246)))) g.FillEllipse(fill, r);
+            using (var fill = new SolidBrush(active ? Theme.Lime : UiAppearance.Background(Color.FromArgb(246, 247, 246)))) g.FillEllipse(fill, r);
             int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2, direction = left ? 1 : -1;
             using (var pen = new Pen(active ? Theme.Ink : UiAppearance.Text(Theme.Ink), 1.7f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
                 g.DrawLines(pen, new[] { new Point(cx + 2 * direction, cy - 4), new Point(cx - 2 * direction, cy), new Point(cx + 2 * direction, cy + 4) });
@@ -131,12 +131,12 @@ namespace TaskFlow
                 // Compares against the date only; SelectDate strips the time, so any incoming
                 // DateTime still matches a grid day.
                 bool off = date == selected;
-                if (off) Art.Fill(g, c, d / 2, Theme.Blue);
-                else if (date == DateTime.Today) Art.Stroke(g, new RectangleF(c.X + .5f, c.Y + .5f, c.Width - 1, c.Height - 1), d / 2, Theme.Blue, 1.4f);
+                if (off) Art.Fill(g, c, d / 2, Theme.Lime);
+                else if (date == DateTime.Today) Art.Stroke(g, new RectangleF(c.X + .5f, c.Y + .5f, c.Width - 1, c.Height - 1), d / 2, Theme.Lime, 1.4f);
                 Color day = date.Month == month.Month ? Theme.Ink : Color.FromArgb(150, 158, 162);
                 (off ? new Action<Graphics, string, Font, Rectangle, Color, TextFormatFlags>(UiText.Accent) : UiText.Draw)(g, date.Day.ToString(), Theme.Font(8, off || date == DateTime.Today ? FontStyle.Bold : FontStyle.Regular), r, off ? Theme.Ink : day, flags);
                 if (marked.Contains(date.ToString("yyyy-MM-dd")))
-                    using (var dot = new SolidBrush(off ? Theme.Ink : Theme.Blue))
+                    using (var dot = new SolidBrush(off ? Theme.Ink : Theme.Lime))
                     {
                         // On the filled selected circle the dot sits inside the circle's lower
                         // edge in the contrast colour. Otherwise it sits at the cell bottom.

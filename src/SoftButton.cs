@@ -45,7 +45,7 @@ public class SoftButton : Button {
         Color b=BackColor;
         // Hover lightens dark colours toward white and tints light ones toward blue, and uses a
         // stronger blend on dark colours.
-        if(hover)b=Art.Mix(b,b.GetBrightness()<.5f?Color.White:Theme.Blue,b.GetBrightness()<.5f?.09f:.055f);
+        if(hover)b=Art.Mix(b,b.GetBrightness()<.5f?Color.White:Theme.Lime,b.GetBrightness()<.5f?.09f:.055f);
         if(!Enabled)b=Art.Mix(b,UiAppearance.Dark?Color.FromArgb(34,43,39):Color.White,.4f);
         Art.Fill(g,new RectangleF(0,0,Width-1,Height-1),Radius,b);
         if(FlatAppearance.BorderSize>0)Art.Stroke(g,new RectangleF(.5f,.5f,Width-2,Height-2),Radius,FlatAppearance.BorderColor,1);
@@ -55,10 +55,10 @@ public class SoftButton : Button {
         var flags = TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
         if(hasIcon){
             ContentLayout(g,out image,out textRect);
-            Art.Icon(g, IconName, image, BackColor.ToArgb()==Theme.Blue.ToArgb()?Theme.Ink:fore);
+            Art.Icon(g, IconName, image, BackColor.ToArgb()==Theme.Lime.ToArgb()?Theme.Ink:fore);
         } else flags |= TextAlign == ContentAlignment.MiddleLeft ? TextFormatFlags.Left : TextAlign == ContentAlignment.MiddleRight ? TextFormatFlags.Right : TextFormatFlags.HorizontalCenter;
         // A blue background takes the accent text path with the ink colour, whatever ForeColor is.
-        if (BackColor.ToArgb()==Theme.Blue.ToArgb()) UiText.Accent(g,Text,Font,textRect,Theme.Ink,flags);
+        if (BackColor.ToArgb()==Theme.Lime.ToArgb()) UiText.Accent(g,Text,Font,textRect,Theme.Ink,flags);
         else UiText.Draw(g,Text,Font,textRect,fore,flags);
         if(Focused && ShowFocusCues) Art.Stroke(g,new RectangleF(3,3,Width-7,Height-7),Math.Max(2,Radius-2),Art.Mix(fore,b,.65f),1);
     }

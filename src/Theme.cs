@@ -17,7 +17,7 @@ namespace TaskFlow
     public static class Theme
     {
         public static Color Ink=Color.FromArgb(31,35,33), Muted=Color.FromArgb(120,128,124),
-            Blue=Color.FromArgb(184,255,0), Line=Color.FromArgb(229,231,229),
+            Lime=Color.FromArgb(184,255,0), Line=Color.FromArgb(229,231,229),
             Bg=Color.FromArgb(246,247,246), Sidebar=Color.FromArgb(246,247,246), Selected=Color.FromArgb(233,245,238), Pink=Color.FromArgb(251,39,93), Yellow=Color.FromArgb(255,204,0);
         /// <summary>
         /// Cached fonts are shared by every control that asks for the same size and style, and this
@@ -40,14 +40,14 @@ namespace TaskFlow
         }
         public static Button Btn(string text, Action action, bool primary=false)
         {
-            var b=new SoftButton{ Text=text, Height=40, AutoSize=false, BackColor=primary?Blue:Color.White, ForeColor=Ink, Font=Theme.Font(9,FontStyle.Bold) };
-            b.FlatAppearance.BorderColor=primary?Blue:Line; b.FlatAppearance.BorderSize=primary?0:1;
+            var b=new SoftButton{ Text=text, Height=40, AutoSize=false, BackColor=primary?Lime:Color.White, ForeColor=Ink, Font=Theme.Font(9,FontStyle.Bold) };
+            b.FlatAppearance.BorderColor=primary?Lime:Line; b.FlatAppearance.BorderSize=primary?0:1;
             b.Click+=delegate{action();}; return b;
         }
         public static Button IconBtn(string text, string icon, Action action, bool primary=false)
         { var b=(SoftButton)Btn(text,action,primary); b.IconName=icon; return b; }
         public static Button Nav(string text, string icon, Action action, bool selected=false)
-        { var b=(SoftButton)IconBtn(text,icon,action,selected); b.BackColor=selected?Blue:Sidebar;
+        { var b=(SoftButton)IconBtn(text,icon,action,selected); b.BackColor=selected?Lime:Sidebar;
           b.ForeColor=selected?Ink:Color.FromArgb(92,100,96);b.FlatAppearance.BorderSize=0;b.TextAlign=ContentAlignment.MiddleLeft;
           b.Font=Theme.Font(9,selected?FontStyle.Bold:FontStyle.Regular); return b; }
         public static Label Label(string text,int x,int y,int w=400,int h=24,float size=10,FontStyle style=FontStyle.Regular)
@@ -115,7 +115,7 @@ namespace TaskFlow
             // The two radio buttons sit in different panels, so Windows Forms does not group them.
             // Each handler unchecks the other by hand. The final role() call applies the starting
             // state from prev.IsHost.
-            Action role=delegate{host.Enabled=!create.Checked;generate.Enabled=create.Checked;serverBox.Border=create.Checked?Theme.Blue:Theme.Line;clientBox.Border=create.Checked?Theme.Line:Theme.Blue;serverBox.Invalidate();clientBox.Invalidate();}; create.CheckedChanged+=delegate{if(create.Checked)join.Checked=false;role();}; join.CheckedChanged+=delegate{if(join.Checked)create.Checked=false;role();}; role();
+            Action role=delegate{host.Enabled=!create.Checked;generate.Enabled=create.Checked;serverBox.Border=create.Checked?Theme.Lime:Theme.Line;clientBox.Border=create.Checked?Theme.Line:Theme.Lime;serverBox.Invalidate();clientBox.Invalidate();}; create.CheckedChanged+=delegate{if(create.Checked)join.Checked=false;role();}; join.CheckedChanged+=delegate{if(join.Checked)create.Checked=false;role();}; role();
         }
     }
 }

@@ -39,7 +39,7 @@ namespace TaskFlow
             Art.Fill(g, new RectangleF(0, 0, Width - 1, Height - 1), Radius, highlight ? Theme.Selected : Color.FromArgb(246, 247, 246));
             // Inset by one pixel so the 1.5px dashed pen stays inside the filled shape.
             using (GraphicsPath path = Art.Round(new RectangleF(1, 1, Width - 3, Height - 3), Radius))
-            using (var pen = new Pen(UiAppearance.Background(highlight ? Theme.Blue : Color.FromArgb(200, 205, 202)), 1.5f) { DashStyle = DashStyle.Dash }) g.DrawPath(pen, path);
+            using (var pen = new Pen(UiAppearance.Background(highlight ? Theme.Lime : Color.FromArgb(200, 205, 202)), 1.5f) { DashStyle = DashStyle.Dash }) g.DrawPath(pen, path);
             // The icon's top edge is kept at least 8px down on short controls.
             Art.Icon(g, "upload", new Rectangle((Width - 32) / 2, Math.Max(8, Height / 2 - 36), 32, 32), Enabled ? Theme.Ink : Theme.Muted);
             UiText.Draw(g, Text, Theme.Font(9.0f, FontStyle.Regular), new Rectangle(12, Height / 2 + 6, Width - 24, 26), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding);

@@ -300,7 +300,7 @@ public class SlimScroll : Control
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         Rectangle raw = Thumb;
         bool dark = UiAppearance.Dark;
-        Color color = dragging ? Theme.Blue : hover ? dark ? Color.FromArgb(150, 164, 157) : Color.FromArgb(150, 158, 154) :
+        Color color = dragging ? Theme.Lime : hover ? dark ? Color.FromArgb(150, 164, 157) : Color.FromArgb(150, 158, 154) :
             dark ? Color.FromArgb(94, 108, 100) : Color.FromArgb(200, 205, 202);
         RectangleF area = across ? new RectangleF(raw.X, raw.Y + 1, raw.Width, raw.Height - 2) : new RectangleF(raw.X + 1, raw.Y, raw.Width - 2, raw.Height);
         using (SolidBrush brush = new SolidBrush(color))
@@ -400,7 +400,7 @@ public class SidebarGrip : Control
         // collection. Reverse order follows the collection from its end.
         foreach (Control child in node.Controls.Cast<Control>().Reverse().ToArray()) RefreshTree(child);
     }
-    protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(UiAppearance.Background(Theme.Sidebar)); using (Pen p = new Pen(UiAppearance.Border(hover || dragging ? Theme.Blue : Theme.Line), hover || dragging ? 2 : 1)) e.Graphics.DrawLine(p, Width - 1, 0, Width - 1, Height); }
+    protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(UiAppearance.Background(Theme.Sidebar)); using (Pen p = new Pen(UiAppearance.Border(hover || dragging ? Theme.Lime : Theme.Line), hover || dragging ? 2 : 1)) e.Graphics.DrawLine(p, Width - 1, 0, Width - 1, Height); }
     protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); hover = true; Invalidate(); }
     protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hover = false; Invalidate(); }
     /// <summary>
