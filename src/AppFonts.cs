@@ -49,8 +49,8 @@ public static class AppFonts {
     /// AddFontMemResourceEx registered the same font.
     /// </summary>
     public static Font Create(float size, FontStyle style) {
-        foreach (FontFamily font in collection.Families)
-            if (font.Name == "Space Grotesk") return Type.GetType("Mono.Runtime") == null ? new Font(font, size, style) : new Font(font.Name, size, style);
+        foreach (FontFamily family in collection.Families)
+            if (family.Name == "Space Grotesk") return Type.GetType("Mono.Runtime") == null ? new Font(family, size, style) : new Font(family.Name, size, style);
         return new Font(collection.Families[0], size, style);
     }
 }

@@ -12,7 +12,7 @@ namespace TaskFlow {
         private float zoom = 1f;
         private PointF offset;
         private Point down;
-        private PointF previous;
+        private PointF startOffset;
         private bool dragging;
         public event Action ZoomChanged;
         public AvatarCropCanvas(string path) {
@@ -86,12 +86,12 @@ namespace TaskFlow {
             using (var ring = new Pen(Color.White, 2)) graphics.DrawEllipse(ring, 2, 2, Width - 4, Height - 4);
             if (dragging) { using (var guide = new Pen(Color.FromArgb(110, 255, 255, 255))) { graphics.DrawLine(guide, Width / 2, 6, Width / 2, Height - 6); graphics.DrawLine(guide, 6, Height / 2, Width - 6, Height / 2); } }
         }
-        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) { dragging = true; down = e.Location; previous = offset; Capture = true; } }
+        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) { dragging = true; down = e.Location; startOffset = offset; Capture = true; } }
         /// <summary>
         /// The new offset is the start offset plus the whole mouse movement. Because it is not
         /// built step by step, pushing past an edge and coming back does not build up drift.
         /// </summary>
-        protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); if (!dragging) return; offset = new PointF(previous.X + e.X - down.X, previous.Y + e.Y - down.Y); Clamp(); Invalidate(); }
+        protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); if (!dragging) return; offset = new PointF(startOffset.X + e.X - down.X, startOffset.Y + e.Y - down.Y); Clamp(); Invalidate(); }
         protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); dragging = false; Capture = false; Invalidate(); }
         /// <summary>
         /// A drag ends when capture is lost without a mouse-up.

@@ -264,8 +264,8 @@ namespace TaskFlow
                 {
                     // Preview height follows the image ratio at the current inner width, kept
                     // between 60 and 240 pixels; e.g. inner 302 with ratio 0.625 gives 188.
-                    int viewer = (int)Math.Min(240, Math.Max(60, inner * previewRatio));
-                    preview.SetBounds(14, y, inner, viewer);
+                    int previewHeight = (int)Math.Min(240, Math.Max(60, inner * previewRatio));
+                    preview.SetBounds(14, y, inner, previewHeight);
                     y = preview.Bottom + 6;
                 }
                 else if (previewNote != null && previewNote.Visible)

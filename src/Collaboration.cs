@@ -36,7 +36,7 @@ namespace TaskFlow {
    // "shared" message.
    if(r.Op=="removeFile"){ var gone=c.Files.FirstOrDefault(x=>x.Id==r.Extra); if(gone==null)throw new Exception("Fayl tapılmadı."); if(!string.Equals(gone.Owner,actor,StringComparison.OrdinalIgnoreCase))throw new Exception("Faylı yalnız paylaşan əməkdaş siyahıdan silə bilər."); c.Files.Remove(gone); c.Messages.RemoveAll(x=>x.FileId==gone.Id); return "faylı siyahıdan sildi: "+gone.Name;}
    // The text check runs before both new chat messages and chat edits.
-   string text2=Clean(r.Text,5000); if(text2.Length==0)throw new Exception("Mesaj boş ola bilməz.");
+   string messageText=Clean(r.Text,5000); if(messageText.Length==0)throw new Exception("Mesaj boş ola bilməz.");
    var mentions=(r.Mentions??new List<string>()).Distinct(StringComparer.OrdinalIgnoreCase).ToList(); if(mentions.Count>100||mentions.Any(x=>!w.Members.Contains(x)))throw new Exception("İşarələnmiş əməkdaş tapılmadı.");
    ChatMessage message;
    if(r.Op=="editChat"){ message=c.Messages.FirstOrDefault(x=>x.Id==r.Extra); if(message==null)throw new Exception("Mesaj tapılmadı."); if(!string.Equals(message.Author,actor,StringComparison.OrdinalIgnoreCase))throw new Exception("Mesajı yalnız müəllifi dəyişə bilər."); if(message.Version!=r.Revision)throw new Exception("Mesaj dəyişib. Yenidən açın."); message.EditedAt=DateTime.Now.ToString("yyyy-MM-dd HH:mm"); message.Version++; }
@@ -49,7 +49,7 @@ namespace TaskFlow {
    // This keeps at most the 2000 newest notifications by dropping the oldest from the front. For
    // example, 2003 entries lose the first 3.
    if(w.Notifications!=null&&w.Notifications.Count>2000)w.Notifications.RemoveRange(0,w.Notifications.Count-2000);
-   message.Text=text2;message.Mentions=mentions;return r.Op=="editChat"?"öz çat mesajını redaktə etdi":"çat mesajı yazdı: "+c.Title;
+   message.Text=messageText;message.Mentions=mentions;return r.Op=="editChat"?"öz çat mesajını redaktə etdi":"çat mesajı yazdı: "+c.Title;
   }
  }
  public class FileChunkRequest {public string Id{get;set;} public string Ticket{get;set;} public long Offset{get;set;}}

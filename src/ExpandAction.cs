@@ -16,6 +16,6 @@ namespace TaskFlow {
   /// Before the handle exists, wrapped lines cannot be counted, so hard line breaks are used
   /// instead; for example 5 lines at 17 pixels is 85, which overflows a 60 pixel box.
   /// </summary>
-  public void RefreshOverflow(){ if(field.Input.IsDisposed)return; int lines=field.Input.IsHandleCreated?field.Input.GetLineFromCharIndex(field.Input.TextLength)+1:field.Input.Lines.Length; int visibleHeight=TextRenderer.MeasureText("Ag",field.Input.Font,Size.Empty,TextFormatFlags.NoPadding).Height; HasOverflow=lines*Math.Max(1,visibleHeight)>field.Input.ClientSize.Height; Visible=HasOverflow; }
+  public void RefreshOverflow(){ if(field.Input.IsDisposed)return; int lines=field.Input.IsHandleCreated?field.Input.GetLineFromCharIndex(field.Input.TextLength)+1:field.Input.Lines.Length; int lineHeight=TextRenderer.MeasureText("Ag",field.Input.Font,Size.Empty,TextFormatFlags.NoPadding).Height; HasOverflow=lines*Math.Max(1,lineHeight)>field.Input.ClientSize.Height; Visible=HasOverflow; }
  }
 }

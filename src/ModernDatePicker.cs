@@ -10,7 +10,7 @@ namespace TaskFlow {
 /// </summary>
 public class ModernDatePicker : SoftButton {
     private DateTime value = DateTime.Today;
-    private bool has = true;
+    private bool hasValue = true;
     private ToolStripDropDown popup;
     private ContextMenuStrip clearMenu;
     public bool FitContent;
@@ -21,15 +21,15 @@ public class ModernDatePicker : SoftButton {
     private void FitWidth(){if(!FitContent)return;
         int w=TextRenderer.MeasureText(Text??"",Font,Size.Empty,TextFormatFlags.NoPadding|TextFormatFlags.SingleLine).Width;
         Width=Math.Max(140,43+w+22);}
-    public bool HasValue{get{return has;}}
+    public bool HasValue{get{return hasValue;}}
     /// <summary>
     /// Clearing resets Value to today, so callers must check HasValue rather than Value.
     /// </summary>
-    public void Clear(){has=false;value=DateTime.Today;Text="Tarix seçin";FitWidth();Invalidate();}
+    public void Clear(){hasValue=false;value=DateTime.Today;Text="Tarix seçin";FitWidth();Invalidate();}
     public DateTime Value {
         get {return value;}
         // Keeps only the date part and always marks the picker as having a value.
-        set {this.value=value.Date; has=true; Text=this.value.ToString("dd.MM.yyyy"); FitWidth(); Invalidate();}
+        set {this.value=value.Date; hasValue=true; Text=this.value.ToString("dd.MM.yyyy"); FitWidth(); Invalidate();}
     }
     public ModernDatePicker() {
         TextAlign=ContentAlignment.MiddleLeft; IconName="clock"; Font=Theme.Font(10);

@@ -130,17 +130,17 @@ namespace TaskFlow
                 var c = new Rectangle(r.Left + (r.Width - d) / 2, r.Top + (r.Height - d) / 2, d, d);
                 // Compares against the date only; SelectDate strips the time, so any incoming
                 // DateTime still matches a grid day.
-                bool off = date == selected;
-                if (off) Art.Fill(g, c, d / 2, Theme.Lime);
+                bool isSelected = date == selected;
+                if (isSelected) Art.Fill(g, c, d / 2, Theme.Lime);
                 else if (date == DateTime.Today) Art.Stroke(g, new RectangleF(c.X + .5f, c.Y + .5f, c.Width - 1, c.Height - 1), d / 2, Theme.Lime, 1.4f);
                 Color day = date.Month == month.Month ? Theme.Ink : Color.FromArgb(150, 158, 162);
-                (off ? new Action<Graphics, string, Font, Rectangle, Color, TextFormatFlags>(UiText.Accent) : UiText.Draw)(g, date.Day.ToString(), Theme.Font(8, off || date == DateTime.Today ? FontStyle.Bold : FontStyle.Regular), r, off ? Theme.Ink : day, flags);
+                (isSelected ? new Action<Graphics, string, Font, Rectangle, Color, TextFormatFlags>(UiText.Accent) : UiText.Draw)(g, date.Day.ToString(), Theme.Font(8, isSelected || date == DateTime.Today ? FontStyle.Bold : FontStyle.Regular), r, isSelected ? Theme.Ink : day, flags);
                 if (marked.Contains(date.ToString("yyyy-MM-dd")))
-                    using (var dot = new SolidBrush(off ? Theme.Ink : Theme.Lime))
+                    using (var dot = new SolidBrush(isSelected ? Theme.Ink : Theme.Lime))
                     {
                         // On the filled selected circle the dot sits inside the circle's lower
                         // edge in the contrast colour. Otherwise it sits at the cell bottom.
-                        if (off) g.FillEllipse(dot, r.Left + r.Width / 2f - 1.5f, c.Bottom - 5.5f, 3, 3);
+                        if (isSelected) g.FillEllipse(dot, r.Left + r.Width / 2f - 1.5f, c.Bottom - 5.5f, 3, 3);
                         else g.FillEllipse(dot, r.Left + r.Width / 2f - 2, r.Bottom - 3, 4, 3);
                     }
             }
@@ -204,10 +204,10 @@ namespace TaskFlow
             var store = new Store(file);
             // Every request in these checks is sent as the same actor.
             Func<Request, Reply> send = r => { r.Actor = "Rəhbər"; return store.Apply(r); };
-            var boardState = send(new Request { Op = "join" }).State;
+            var workspace = send(new Request { Op = "join" }).State;
             send(new Request { Op = "member", Text = "Loğman" });
             send(new Request { Op = "member", Text = "Mehriban" });
-            Board board = boardState.Boards[0];
+            Board board = workspace.Boards[0];
             var card = new Card { Title = "Plan", ListId = board.Lists[0].Id, TeamComment = "Qutuda qalacaq qeyd", Due = "2026-10-24" };
             Assignments.Set(card, new[] { "Loğman", "Mehriban" });
             // Loğman has both a note and the card's due date on the 24th. Mehriban's note is on

@@ -154,7 +154,7 @@ namespace TaskFlow
                 }
                 else
                 {
-                    using (var clear = new SolidBrush(Art.PersonColor(member))) g.FillEllipse(clear, outer);
+                    using (var fill = new SolidBrush(Art.PersonColor(member))) g.FillEllipse(fill, outer);
                     UiText.Draw(g, Art.Initials(Name(member)), Theme.Font(outer.Height > 35 ? 10 : 8, FontStyle.Bold), outer, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 }
             }

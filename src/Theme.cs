@@ -98,13 +98,13 @@ namespace TaskFlow
             var serverHint=Theme.Label("Lövhələri bu kompüter saxlayır",32,38,245,20,8);serverHint.ForeColor=Theme.Muted;serverBox.Controls.Add(serverHint);
             var joinHint=Theme.Label("Komandanın lövhələrini açın",32,38,245,20,8);joinHint.ForeColor=Theme.Muted;clientBox.Controls.Add(joinHint);
             Controls.Add(Theme.Label("ADINIZ",28,216,590,23,8,FontStyle.Bold));
-            var s1=new InputField(28,242,604,45,prev.Name,false);name=s1.Input;name.MaxLength=80;Controls.Add(s1);
+            var nameField=new InputField(28,242,604,45,prev.Name,false);name=nameField.Input;name.MaxLength=80;Controls.Add(nameField);
             Controls.Add(Theme.Label("SERVERİN IP ÜNVANI",28,305,430,23,8,FontStyle.Bold));
-            var s2=new InputField(28,331,430,45,prev.Host,false);host=s2.Input;Controls.Add(s2);Controls.Add(Theme.Label("PORT",476,305,155,23,8,FontStyle.Bold));
-            var s3=new InputField(476,331,156,45,prev.Port.ToString(),false);port=s3.Input;Controls.Add(s3);
+            var hostField=new InputField(28,331,430,45,prev.Host,false);host=hostField.Input;Controls.Add(hostField);Controls.Add(Theme.Label("PORT",476,305,155,23,8,FontStyle.Bold));
+            var portField=new InputField(476,331,156,45,prev.Port.ToString(),false);port=portField.Input;Controls.Add(portField);
             Controls.Add(Theme.Label("KOMANDA AÇARI",28,394,590,23,8,FontStyle.Bold));
             // The key is masked by default; the checkbox below toggles it.
-            var s4=new InputField(28,420,604,45,prev.Key,false);key=s4.Input;key.UseSystemPasswordChar=true;Controls.Add(s4);
+            var keyField=new InputField(28,420,604,45,prev.Key,false);key=keyField.Input;key.UseSystemPasswordChar=true;Controls.Add(keyField);
             var show=new CheckBox{Text="Açarı göstər",Location=new Point(28,480),Size=new Size(160,26),Font=Theme.Font(9),ForeColor=Theme.Muted}; show.CheckedChanged+=delegate{key.UseSystemPasswordChar=!show.Checked;}; Controls.Add(show);
             // 18 random bytes give exactly 24 Base64 characters with no padding, because 18
             // divides by 3. That is well over the 12-character minimum.

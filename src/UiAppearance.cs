@@ -202,12 +202,12 @@ namespace TaskFlow
 
     public class MenuColors : ProfessionalColorTable
     {
-        static bool Dk { get { return UiAppearance.Dark; } }
-        public override Color ToolStripDropDownBackground { get { return Dk ? Color.FromArgb(40, 50, 46) : Color.White; } }
+        static bool IsDark { get { return UiAppearance.Dark; } }
+        public override Color ToolStripDropDownBackground { get { return IsDark ? Color.FromArgb(40, 50, 46) : Color.White; } }
         public override Color ImageMarginGradientBegin { get { return ToolStripDropDownBackground; } }
         public override Color ImageMarginGradientMiddle { get { return ToolStripDropDownBackground; } }
         public override Color ImageMarginGradientEnd { get { return ToolStripDropDownBackground; } }
-        public override Color MenuItemSelected { get { return Dk ? Color.FromArgb(66, 86, 76) : Color.FromArgb(233, 245, 238); } }
+        public override Color MenuItemSelected { get { return IsDark ? Color.FromArgb(66, 86, 76) : Color.FromArgb(233, 245, 238); } }
         public override Color MenuItemSelectedGradientBegin { get { return MenuItemSelected; } }
         public override Color MenuItemSelectedGradientEnd { get { return MenuItemSelected; } }
         public override Color MenuItemBorder { get { return MenuItemSelected; } }

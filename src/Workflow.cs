@@ -111,8 +111,8 @@ namespace TaskFlow {
             // stay contiguous.
             if (source != laneId) {
                 int order = 0;
-                foreach (var movedSource in board.Cards.Where(x => x.Id != card.Id && x.ListId == source).OrderBy(x => x.Order))
-                    movedSource.Order = order++;
+                foreach (var remaining in board.Cards.Where(x => x.Id != card.Id && x.ListId == source).OrderBy(x => x.Order))
+                    remaining.Order = order++;
             }
         }
         // Save button should save the visible form; use drag/drop for explicit positioning.

@@ -88,30 +88,31 @@ namespace TaskFlow
             // This reuses the layout version read before the first reorder, so it is already stale
             // and the server must report a conflict rather than apply a second reorder.
             check(!call(new Request { Op = "reorderLane", BoardId = board.Id, Target = review, Extra = todo, Revision = renamed.Boards[0].LayoutVersion }).Ok, "concurrent column reorder conflict is detected");
-            Card renamedTask2 = reordered.State.Boards[0].Cards.First(x => x.Id == task.Id);
-            Reply renamedAfterOrder = call(new Request { Op = "status", BoardId = board.Id, Target = task.Id, Extra = "done", Revision = renamedTask2.Version });
+            Card reorderedTask = reordered.State.Boards[0].Cards.First(x => x.Id == task.Id);
+            Reply renamedAfterOrder = call(new Request { Op = "status", BoardId = board.Id, Target = task.Id, Extra = "done", Revision = reorderedTask.Version });
             check(renamedAfterOrder.Ok && renamedAfterOrder.State.Boards[0].Cards.First(x => x.Id == task.Id).ListId == done, "completion targets correct column after renaming and reordering");
-            Card first1 = new Card { Title = "Birinci", ListId = todo },
-                 second2 = new Card { Title = "İkinci", ListId = todo },
-                 third = new Card { Title = "Üçüncü", ListId = todo };
-            foreach (Card item in new[] { first1, second2, third })
+            Card firstCard = new Card { Title = "Birinci", ListId = todo },
+                 secondCard = new Card { Title = "İkinci", ListId = todo },
+                 thirdCard = new Card { Title = "Üçüncü", ListId = todo };
+            foreach (Card item in new[] { firstCard, secondCard, thirdCard })
             {
                 Reply created = call(new Request { Op = "save", BoardId = board.Id, Card = item });
                 check(created.Ok, "create ordered card " + item.Title);
             }
             Workspace beforeMove = call(new Request { Op = "get" }).State;
-            Card thirdBefore = beforeMove.Boards[0].Cards.First(x => x.Id == third.Id);
-            // Before names the card that the moved card is placed ahead of, so third goes in front
-            // of first1: the order changes from first1, second2, third to third, first1, second2.
-            Reply orderedMove = call(new Request { Op = "move", BoardId = board.Id, Target = third.Id, Extra = todo, Before = first1.Id, Revision = thirdBefore.Version });
+            Card thirdCardBefore = beforeMove.Boards[0].Cards.First(x => x.Id == thirdCard.Id);
+            // Before names the card that the moved card is placed ahead of, so thirdCard goes in front of
+            // firstCard: the order changes from firstCard, secondCard, thirdCard to thirdCard, firstCard,
+            // secondCard.
+            Reply orderedMove = call(new Request { Op = "move", BoardId = board.Id, Target = thirdCard.Id, Extra = todo, Before = firstCard.Id, Revision = thirdCardBefore.Version });
             string[] orderedTodo = orderedMove.State.Boards[0].Cards.Where(x => x.ListId == todo).OrderBy(x => x.Order).Select(x => x.Id).ToArray();
-            check(orderedMove.Ok && orderedTodo.SequenceEqual(new[] { third.Id, first1.Id, second2.Id }), "cards can be reordered inside the same column");
+            check(orderedMove.Ok && orderedTodo.SequenceEqual(new[] { thirdCard.Id, firstCard.Id, secondCard.Id }), "cards can be reordered inside the same column");
             Card activeTask = orderedMove.State.Boards[0].Cards.First(x => x.Id == task.Id);
-            // The main task comes from another column and is dropped before second2, giving third,
-            // first1, task, second2.
-            Reply exactMove = call(new Request { Op = "move", BoardId = board.Id, Target = task.Id, Extra = todo, Before = second2.Id, Revision = activeTask.Version });
+            // The main task comes from another column and is dropped before secondCard, giving
+            // thirdCard, firstCard, task, secondCard.
+            Reply exactMove = call(new Request { Op = "move", BoardId = board.Id, Target = task.Id, Extra = todo, Before = secondCard.Id, Revision = activeTask.Version });
             orderedTodo = exactMove.State.Boards[0].Cards.Where(x => x.ListId == todo).OrderBy(x => x.Order).Select(x => x.Id).ToArray();
-            check(exactMove.Ok && orderedTodo.SequenceEqual(new[] { third.Id, first1.Id, task.Id, second2.Id }), "card can be dropped at an exact position in another column");
+            check(exactMove.Ok && orderedTodo.SequenceEqual(new[] { thirdCard.Id, firstCard.Id, task.Id, secondCard.Id }), "card can be dropped at an exact position in another column");
             check(!exactMove.State.Boards[0].Cards.First(x => x.Id == task.Id).Complete, "drop outside completed column synchronizes completion flag");
             // Protocol is set to 0 here so the request looks like one from an outdated client; the
             // save must be refused even though the card itself is current.
