@@ -74,7 +74,7 @@ namespace TaskFlow {
                         "button window clips native square corners", results);
                     // Palettes 0 and 2 are hovered and 1 is not, so both hover states are checked
                     // against a changing gradient.
-                    for (int palette = 0; palette < 3; palette++) {
+                    for (int palette = 0; palette < BoardCanvas.Palettes.Length; palette++) {
                         canvas.Palette = palette;
                         canvas.Invalidate(true);
                         button.Hover(palette % 2 == 0);

@@ -190,7 +190,7 @@ namespace TaskFlow
                 // The finally repaints once Begin returns, even if it throws. dragging stays true,
                 // so the mouse-up that follows does not open the card. It is reset only on the
                 // next mouse-down.
-                try { DragVisual.Begin(this, "BrateTor.Card", Card.Id); } finally { Invalidate(); }
+                try { DragVisual.Begin(this, DragVisual.CardFormat, Card.Id); } finally { Invalidate(); }
             }
         }
         protected override void OnMouseUp(MouseEventArgs e)

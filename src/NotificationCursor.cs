@@ -54,5 +54,5 @@ namespace TaskFlow {
         }
     }
 
-    public class NoticePreferences { public string SoundFile { get; set; } public bool SoundEnabled { get; set; } public NoticePreferences() { SoundEnabled = true; SoundFile = "Message Notification.wav"; } }
+    public class NoticePreferences { public string SoundFile { get; set; } public bool SoundEnabled { get; set; } public NoticePreferences() { SoundEnabled = true; SoundFile = NoticeSounds.Default; } }
 }

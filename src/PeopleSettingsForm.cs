@@ -90,7 +90,7 @@ namespace TaskFlow
             // In preview mode nothing is saved. With no selection the named default file is
             // stored. A running notification service is updated directly; without one the
             // preferences are written to the data folder.
-            Action persist = () => { if (this.preview) return; try { var item = combo.SelectedItem as SoundChoice; var file = item == null ? "Message Notification.wav" : item.File; if (notices != null) notices.ConfigureSound(enabled.Checked, file); else NoticeSounds.Save(Program.DataDir, new NoticePreferences { SoundEnabled = enabled.Checked, SoundFile = file }); } catch (Exception issue) { Theme.Error(issue); } };
+            Action persist = () => { if (this.preview) return; try { var item = combo.SelectedItem as SoundChoice; var file = item == null ? NoticeSounds.Default : item.File; if (notices != null) notices.ConfigureSound(enabled.Checked, file); else NoticeSounds.Save(Program.DataDir, new NoticePreferences { SoundEnabled = enabled.Checked, SoundFile = file }); } catch (Exception issue) { Theme.Error(issue); } };
             enabled.CheckedChanged += (s, e) => persist(); combo.SelectedIndexChanged += (s, e) => persist();
 
             statusPage.Controls.Add(Theme.Label("Komanda ilə nə paylaşmaq istəyirsiniz?", 28, 26, 474, 35, 12, FontStyle.Bold));
