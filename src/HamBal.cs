@@ -165,8 +165,7 @@ public class Store
             {
                 string title = Clean(r.Text, 100);
                 if (title.Length == 0) throw new Exception("Lövhənin adını yazın.");
-                var b = Workflow.NewBoard(title);
-                next.Boards.Add(b);
+                next.Boards.Add(Workflow.NewBoard(title));
                 summary = "lövhə yaratdı: " + title;
             }
             else if (r.Op == "deleteBoard")
@@ -255,8 +254,8 @@ public class Store
                     if (c.Checklist.Count > 200) throw new Exception("Ən çox 200 yoxlama bəndi ola bilər.");
                     foreach (var todo in c.Checklist) todo.Text = Clean(todo.Text, 500);
                     var old = board.Cards.FirstOrDefault(x => x.Id == c.Id);
-                    // Кимнингдир юқорида янги матнни қўшиб сақлаши ёки бир
-                    // ўзгартириш устидан иккинчиси ёзиб кетиши мумкин эмас.
+                    // A stale version is refused, so no one saves over text added meanwhile and no
+                    // change overwrites another.
                     if (old != null && old.Version != c.Version) throw new Exception("Bu kart başqa əməkdaş tərəfindən dəyişdirilib. Pəncərəni bağlayıb kartı yenidən açın; yazdığınız mətni əvvəlcə kopyalayın.");
                     if (old == null && c.Version != 0) throw new Exception("Kart artıq silinib.");
                     // A client that sends no team comment keeps the stored one rather than
@@ -328,8 +327,8 @@ public class Store
                     }
                     else if (r.Op == "working" || r.Op == "progress")
                     {
-                        // Старый клиент жўнатган 1/0 ихтиёрийни аниқ вазиятга
-                        // айлантиради; янги клиент эса бевосита статусни айтади.
+                        // An old client's 1/0 "working" flag is turned into a definite stage; a newer
+                        // client names the stage itself.
                         string stage = r.Op == "working" ? (r.Extra == "1" ? "doing" : "todo") : (r.Extra ?? "");
                         Collaboration.SetProgress(board, card, actor, stage);
                         summary = (stage == "todo" ? "statusunu sıfırladı: " : "statusunu dəyişdi (" + RoleInfo.Label(stage) + "): ") + card.Title;
