@@ -92,10 +92,8 @@ public class CardForm : Form
         {
             // Show only lanes that exist on this board.
             if (!b.Lists.Any(x => x.Kind == role)) return;
-            string r0 = role;
-            // The role is copied into a local variable for the closure; clicking the chip that is
-            // already active sends nothing.
-            var chip = new StatusChip(text, dot, async () => { if (!chips[r0].Active) await Pick(r0); }) { Location = new Point(chipX, 80), AccessibleName = text };
+            // Clicking the chip that is already active sends nothing.
+            var chip = new StatusChip(text, dot, async () => { if (!chips[role].Active) await Pick(role); }) { Location = new Point(chipX, 80), AccessibleName = text };
             chipX += chip.Width + 8; chips[role] = chip; head.Controls.Add(chip);
         }
         addChip("Görüləcək", "todo", RoleInfo.DotColor("todo"));
@@ -418,7 +416,7 @@ public class CardForm : Form
             var next = Json.Copy(original);
             next.Title = title.Text; next.ListId = target == null ? knownList : Workflow.LaneFor(board, target).Id;
             // The due date is stored as yyyy-MM-dd, or as an empty string when none is set.
-            Assignments.Set(next, assignee.SelectedNames); next.Priority = priority.Text; next.Due = due.HasValue ? ((DateTime)due.Value).ToString("yyyy-MM-dd") : "";
+            Assignments.Set(next, assignee.SelectedNames); next.Priority = priority.Text; next.Due = due.HasValue ? due.Value.ToString("yyyy-MM-dd") : "";
             // Any "done" lane completes the task, whatever its custom name.
             next.Complete = Workflow.RoleOf(board, next.ListId) == "done";
             next.TeamComment = comment.Text;

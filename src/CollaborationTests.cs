@@ -160,7 +160,6 @@ namespace TaskFlow {
             Settings settings = new Settings { Name = "Server", IsHost = true }; settings.Key = "collaboration-ui-key";
             Store store = new Store(Path.Combine(dir, "ui-collaboration.json")); store.Apply(new Request { Actor = "Server", Op = "join" }); store.Apply(new Request { Actor = "Server", Op = "member", Text = "Old Identity" });
             store.Apply(new Request { Actor = "Server", Target = "Old Identity", Op = "profile", Text = "Nərmin Həsənova", Extra = "", Bio = "Dizayner" }, true);
-            Func<Request, Task<Reply>> serve = null;
             // The delegate applies every request with the second argument true, the same flag used
             // for server-side profile edits above. The UI run therefore acts with host rights.
             using (MainForm main = new MainForm(settings, null, true, r => store.Apply(r, true))) {
@@ -222,9 +221,7 @@ namespace TaskFlow {
                     Check(!create.Visible && main.State.Boards[0].Cards.Count == 2, "saving a new task stores it and closes its editor");
                     create.Close();
                 }
-                // Only assigned when still null, so a handler set earlier is kept.
-                if (serve == null) serve = r => main.Execute(r);
-                using (PeopleSettingsForm dialog = new PeopleSettingsForm(main.State, settings.Name, null, serve, true, null, null)) {
+                using (PeopleSettingsForm dialog = new PeopleSettingsForm(main.State, settings.Name, null, r => main.Execute(r), true, null, null)) {
                     dialog.Show(); Application.DoEvents();
                     Check(System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<TextBox>(All(dialog)), x => x.AccessibleName == "Bio"), "profile exposes biography field");
                     Check(System.Linq.Enumerable.All(System.Linq.Enumerable.Cast<TabPage>(System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<TabControl>(All(dialog))).TabPages), x => x.Text != "Görünüş"), "profile settings no longer offer a light theme (dark only)");

@@ -58,8 +58,8 @@ public class MainForm : Form
   StartPosition=FormStartPosition.CenterScreen; Font=Theme.Font(10); BackColor=Theme.Bg; DoubleBuffered=true; SetStyle(ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer,true); Icon=Art.AppIcon;
 
   var sidebar=new Panel{Dock=DockStyle.Left,Width=232,BackColor=Theme.Sidebar}; Controls.Add(sidebar);
-  var earth=new Panel{Dock=DockStyle.Top,Height=88,BackColor=Theme.Sidebar};
-  sidebar.Controls.Add(earth); var brand=new BrandMark{Location=new Point(22,24),Size=new Size(150,40)}; earth.Controls.Add(brand);
+  var brandHeader=new Panel{Dock=DockStyle.Top,Height=88,BackColor=Theme.Sidebar};
+  sidebar.Controls.Add(brandHeader); var brand=new BrandMark{Location=new Point(22,24),Size=new Size(150,40)}; brandHeader.Controls.Add(brand);
   var space=new RoundPanel{Surface=Theme.Sidebar,Location=new Point(16,138),Size=new Size(200,68)};
   var spaceTitle=new Label(); var spaceSub=new Label(); var addBoard=new Button();
   status=Theme.Label("Qoşulur…",0,0,200,22,8,FontStyle.Regular); status.AutoEllipsis=true; status.Margin=new Padding(18,10,0,0);
@@ -89,13 +89,13 @@ public class MainForm : Form
 
   var header=new WorkspaceHeader{Dock=DockStyle.Top,Person=cfg.Name,Subtitle=cfg.IsHost?"Server":"Üzv"};
   area.Controls.Add(header);
-  header.InboxClicked += new Action(ShowNotifications);
-  header.ProfileClicked += new Action(delegate{ ShowPeopleSettings(); });
+  header.InboxClicked += ShowNotifications;
+  header.ProfileClicked += ShowPeopleSettings;
   grip.PanelResized += delegate{ fitSide(); };
   canvas=new BoardCanvas{Dock=DockStyle.Fill}; area.Controls.Add(canvas); canvas.BringToFront();
   // The saved palette is reduced to 0–2 with Abs and modulo, so a hand-edited value cannot select
   // a missing palette.
-  if(!preview) try{canvas.Palette=Math.Abs(Json.Read<Appearance>(File.ReadAllText(Path.Combine(Program.DataDir,"appearance.json"))).Palette%3);}catch{}
+  if(!preview) try{canvas.Palette=Math.Abs(Json.Read<Appearance>(File.ReadAllText(Path.Combine(Program.DataDir,"appearance.json"))).Palette%BoardCanvas.Palettes.Length);}catch{}
   var hero=new Panel{Dock=DockStyle.Top,Height=170,BackColor=Color.Transparent}; canvas.Controls.Add(hero);
   heading=Theme.Label("Komanda lövhəsi",30,4,650,50,26,FontStyle.Bold);
 heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumSize=new Size(650,0); hero.Controls.Add(heading);
@@ -107,8 +107,8 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   var boardMenu=UiAppearance.Menu();
   boardMenu.Items.Add("Lövhənin adını dəyiş",null,async delegate{ var b=Current(); if(b==null)return; string v=Theme.Ask(this,"Lövhənin adı",b.Title); if(v!=null)await Safe(new Request{Op="renameBoard",BoardId=b.Id,Text=v}); });
   boardMenu.Items.Add("Lövhəni sil",null,async delegate{ var b=Current(); if(b==null)return; if(MessageBox.Show(this,"“"+b.Title+"” lövhəsi siyahıdan silinsin? Sonradan bərpa etmək olar.","Lövhəni sil",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)await Safe(new Request{Op="deleteBoard",BoardId=b.Id,Revision=State.Revision}); });
-  var rename=Theme.IconBtn("","more",()=>boardMenu.Show(Cursor.Position),false);
-  rename.SetBounds(1048,16,44,44); rename.Tag="boardMenu"; hero.Controls.Add(rename); tips.SetToolTip(rename,"Lövhə ayarları");
+  var boardMenuButton=Theme.IconBtn("","more",()=>boardMenu.Show(Cursor.Position),false);
+  boardMenuButton.SetBounds(1048,16,44,44); boardMenuButton.Tag="boardMenu"; hero.Controls.Add(boardMenuButton); tips.SetToolTip(boardMenuButton,"Lövhə ayarları");
   Theme.IconBtn("Lövhə","board",()=>{if(mine!=null)mine.Checked=false;},false);
   mine=new SoftToggle{Text="Mənim tapşırıqlarım",Appearance=System.Windows.Forms.Appearance.Button,FlatStyle=FlatStyle.Flat,BackColor=Color.White,ForeColor=Theme.Muted,TextAlign=ContentAlignment.MiddleCenter,Font=Theme.Font(9),
   Location=new Point(430,112),Size=new Size(TextRenderer.MeasureText("Mənim tapşırıqlarım",Theme.Font(9),Size.Empty,TextFormatFlags.SingleLine|TextFormatFlags.NoPadding).Width+48,44),Cursor=Cursors.Hand}; mine.FlatAppearance.BorderSize=0; mine.FlatAppearance.CheckedBackColor=Theme.Selected; mine.CheckedChanged+=delegate{ mine.ForeColor=mine.Checked?Theme.Ink:Theme.Muted; RenderColumns(); }; hero.Controls.Add(mine);
@@ -125,7 +125,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
    if(!preview) try{File.WriteAllText(Path.Combine(Program.DataDir,"appearance.json"),Json.Write(new Appearance{Palette=index}));}catch(Exception ex){Theme.Error(ex);}
   };
   hero.Controls.Add(palette);
-  Action titleLayout=delegate{ heading.MaximumSize=new Size(Math.Max(220,hero.Width-420),0); tagRow.Top=heading.Bottom+2; tagRow.Width=Math.Max(200,hero.Width-440); int fy=tagRow.Bottom+14; mine.Top=searchBox.Top=addLane.Top=fy; mine.Left=searchBox.Right+12; addLane.Left=hero.Width-28-addLane.Width; hero.Height=fy+44+18; rename.Left=hero.Width-28-rename.Width; newCard.Left=rename.Left-12-newCard.Width; palette.Left=hero.Width-28-palette.Width; palette.Top=fy-6-palette.Height; };
+  Action titleLayout=delegate{ heading.MaximumSize=new Size(Math.Max(220,hero.Width-420),0); tagRow.Top=heading.Bottom+2; tagRow.Width=Math.Max(200,hero.Width-440); int fy=tagRow.Bottom+14; mine.Top=searchBox.Top=addLane.Top=fy; mine.Left=searchBox.Right+12; addLane.Left=hero.Width-28-addLane.Width; hero.Height=fy+44+18; boardMenuButton.Left=hero.Width-28-boardMenuButton.Width; newCard.Left=boardMenuButton.Left-12-newCard.Width; palette.Left=hero.Width-28-palette.Width; palette.Top=fy-6-palette.Height; };
   hero.Resize+=delegate{titleLayout();}; heading.TextChanged+=delegate{titleLayout();}; heading.SizeChanged+=delegate{titleLayout();}; Shown+=delegate{titleLayout();};
   columns=new SmoothFlow{Dock=DockStyle.Fill,AutoScroll=true,WrapContents=false,FlowDirection=FlowDirection.LeftToRight,Padding=new Padding(30,4,24,16),BackColor=Color.Transparent}; canvas.Controls.Add(columns); columns.BringToFront(); columns.Resize+=delegate{ResizeLanes();};
   InitializeBoardInteractions();
@@ -149,8 +149,8 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
  {
   try
   {
-   Reply join=await Execute(new Request{Op="join"});
-   if(Files!=null){Request p=new Request{Op="presence",PeerPort=Files.Port}; await Execute(p);lastPresence=DateTime.UtcNow;}
+   await Execute(new Request{Op="join"});
+   if(Files!=null){await Execute(new Request{Op="presence",PeerPort=Files.Port});lastPresence=DateTime.UtcNow;}
   }
   catch(Exception ex)
   {
@@ -219,7 +219,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   {
    // Presence is re-sent at most every 30 seconds, and only when file sharing started, so the host
    // knows the current peer port.
-   if(Files!=null && (DateTime.UtcNow-lastPresence).TotalSeconds>30){Request p=new Request{Op="presence",PeerPort=Files.Port};await Execute(p);lastPresence=DateTime.UtcNow;}
+   if(Files!=null && (DateTime.UtcNow-lastPresence).TotalSeconds>30){await Execute(new Request{Op="presence",PeerPort=Files.Port});lastPresence=DateTime.UtcNow;}
    // With a known State the refresh sends "get" with the current revision; before any state has
    // arrived it falls back to "join".
    Request root; if(State!=null){root=new Request{Op="get",Revision=State.Revision};}else{root=new Request{Op="join"};} await Execute(root);
@@ -263,7 +263,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   if(scheduleCalendar!=null)boards.Controls.Remove(scheduleCalendar);
   foreach(Control c in boards.Controls.Cast<Control>().ToArray())c.Dispose();
   int bw=Math.Max(150,boards.ClientSize.Width-boards.Padding.Horizontal);
-  int top=56; var card=new RoundPanel{Surface=Color.White,Radius=26,Width=bw,Margin=new Padding(0,0,0,14),Tag="boardsCard"};
+  var card=new RoundPanel{Surface=Color.White,Radius=26,Width=bw,Margin=new Padding(0,0,0,14),Tag="boardsCard"};
   var title=Theme.Label("Lövhələr",22,18,150,22,9,FontStyle.Bold); title.ForeColor=Theme.Muted; card.Controls.Add(title);
   var add=Theme.IconBtn("","plus",async()=>{string name=Theme.Ask(this,"Yeni lövhə","");if(name!=null)await Safe(new Request{Op="board",Text=name});},false);
   add.SetBounds(bw-54,10,36,36); add.Tag="boardAdd"; add.AccessibleName="Yeni lövhə yarat"; card.Controls.Add(add); add.BringToFront(); tips.SetToolTip(add,"Yeni lövhə yarat");
@@ -278,8 +278,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
    {
     // The row menu captures x and id of this loop iteration; the revision is read from State when
     // clicked, not when the menu was built.
-    var selected=x;
-    if(MessageBox.Show(this,"“"+selected.Title+"” lövhəsi siyahıdan silinsin? Sonradan bərpa etmək olar.","Lövhəni sil",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)
+    if(MessageBox.Show(this,"“"+x.Title+"” lövhəsi siyahıdan silinsin? Sonradan bərpa etmək olar.","Lövhəni sil",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)
      await Safe(new Request{Op="deleteBoard",BoardId=id,Revision=State.Revision});
    });
    row.ContextMenuStrip=rowMenu;
@@ -325,13 +324,13 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
   string q=search.Text.Trim();
   int w=LaneWidth(b);
   lastLaneWidth=w;
-  int doing=0;
+  int customIndex=0;
   foreach(Lane l in b.Lists)
   {
    var panel=new RoundPanel{Tag=l.Id,Width=w,Height=Math.Max(280,columns.ClientSize.Height-31),Surface=Color.White,Radius=28,Margin=new Padding(0,0,16,0),AllowDrop=true};
    // Built-in lane kinds use colour index 0; every other kind takes the next index in lane order,
    // so the colour of a custom lane depends on its position among custom lanes.
-   Color accent=RoleInfo.LaneColor(l.Kind,l.Kind=="todo"||l.Kind=="doing"||l.Kind=="review"||l.Kind=="waiting"||l.Kind=="done"?0:doing++);
+   Color accent=RoleInfo.LaneColor(l.Kind,l.Kind=="todo"||l.Kind=="doing"||l.Kind=="review"||l.Kind=="waiting"||l.Kind=="done"?0:customIndex++);
    // The search text matches title, description or assignee display names without regard to case;
    // an empty query matches every card. "Mine" keeps only cards assigned to this user.
    var items=b.Cards.Where(x=>x.ListId==l.Id&&(q.Length==0||(x.Title+" "+x.Description+" "+string.Join(" ",Assignments.Names(x).Select(People.Name))).IndexOf(q,StringComparison.CurrentCultureIgnoreCase)>=0)&&(!mine.Checked||Assignments.Has(x,config.Name))).OrderBy(x=>x.Order).ToList();
@@ -347,7 +346,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
    panel.Controls.Add(flow);
    foreach(Card c in items)
    {
-    var tile=new CardTile(c){Width=flow.Width-16,Fill=accent,Margin=new Padding(0,0,0,10)}; tile.OpenCard+=(Action<Card>)(card=>Open(b,card)); flow.Controls.Add(tile);
+    var tile=new CardTile(c){Width=flow.Width-16,Fill=accent,Margin=new Padding(0,0,0,10)}; tile.OpenCard+=card=>Open(b,card); flow.Controls.Add(tile);
     if(c.Id==animateCardId)tile.Pulse();
    }
    if(items.Count==0)
@@ -628,7 +627,7 @@ heading.UseCompatibleTextRendering=true; heading.AutoSize=true; heading.MaximumS
  }
  void RenderCalendar()
  {
-  if(scheduleCalendar==null||scheduleCalendar.IsDisposed){scheduleCalendar=new SidebarCalendar();scheduleCalendar.Picked+=new Action<DateTime>(ShowDayAgenda);}
+  if(scheduleCalendar==null||scheduleCalendar.IsDisposed){scheduleCalendar=new SidebarCalendar();scheduleCalendar.Picked+=ShowDayAgenda;}
   scheduleCalendar.SetDates(Schedule.Dates(State));
   boards.Controls.Add(scheduleCalendar);
  }

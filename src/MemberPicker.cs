@@ -69,7 +69,6 @@ namespace TaskFlow
 			{
 				string note;
 				summaries.TryGetValue(person, out note);
-				var name = person;
 				var row = new MemberRow(person, selected.Any(x => string.Equals(x, person, StringComparison.OrdinalIgnoreCase)), note) { Width = rowWidth, Margin = Padding.Empty };
 				row.PlusClicked += delegate
 				{
@@ -78,7 +77,7 @@ namespace TaskFlow
 					if (popup != null) popup.Close();
 					// The comment request is posted with BeginInvoke so the handler runs after the
 					// popup has finished closing and selected has been updated.
-					if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { if (CommentRequested != null) CommentRequested(name); }));
+					if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { if (CommentRequested != null) CommentRequested(person); }));
 				};
 				rows.Add(row);
 				list.Controls.Add(row);

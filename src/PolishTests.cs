@@ -119,8 +119,7 @@ public static class PolishTests{
                 // for float rounding.
                 cropper.Canvas.Zoom=2;cropper.Canvas.MoveImage(10000,-10000);
                 var moved=cropper.Canvas.SourceCrop;pass(moved.Left>=-.01f && moved.Top>=-.01f && moved.Right<=900.01f && moved.Bottom<=400.01f,"crop drag is clamped inside source image");
-                byte[] exported=Convert.FromBase64String(cropper.Canvas.Export());
-                using(var stream=new MemoryStream(exported))using(var bitmap=new Bitmap(stream)){
+                using(var stream=new MemoryStream(Convert.FromBase64String(cropper.Canvas.Export())))using(var bitmap=new Bitmap(stream)){
                     pass(bitmap.Width==192 && bitmap.Height==192,"crop exports compact square profile photo");
                     // After the drag the centre of the crop lies in the red band: high red and low
                     // green.

@@ -89,25 +89,23 @@ public static class ProfileTests
   {
    Directory.CreateDirectory(dir);
    var cfg=new Settings{Name="Aysel Məmmədova",IsHost=true,Key="profile-ui-test-key"};
-   Func<Request,Reply> direct=null;var store=new Store(Path.Combine(dir,"ui-workspace.json"));
+   var store=new Store(Path.Combine(dir,"ui-workspace.json"));
    store.Apply(new Request{Op="join",Actor=cfg.Name});
-   Func<Request,Task<Reply>> exec=null; Func<bool> saved=null; Func<bool> confirmed=null; Func<string> progress=null; Func<bool> status=null;
-   using(var main=new MainForm(cfg,null,true,direct??(direct=r=>store.Apply(r))))
+   using(var main=new MainForm(cfg,null,true,r=>store.Apply(r)))
    {
     // The join request is awaited by pumping messages instead of blocking, because a blocking wait
     // on the UI thread would deadlock its continuation. The sync context is reinstalled after
     // DoEvents so later awaits resume on the form thread.
     var initial=main.Execute(new Request{Op="join"}); Pump(()=>initial.IsCompleted); initial.GetAwaiter().GetResult(); main.Show(); Application.DoEvents(); SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-    Workspace join=main.State; string who=cfg.Name;
-     using(var settings=new PeopleSettingsForm(join,who,null,exec??(exec=r=>main.Execute(r)),true,null,null))
+     using(var settings=new PeopleSettingsForm(main.State,cfg.Name,null,r=>main.Execute(r),true,null,null))
       { settings.Show(main); Application.DoEvents(); SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
        var nameBox=All(settings).OfType<TextBox>().First(x=>x.AccessibleName=="Ad və soyad"); nameBox.Text="Aysel Yeni Soyad";
-       All(settings).OfType<Button>().First(x=>x.Text=="Yadda saxla").PerformClick(); Pump(saved??(saved=()=>People.Find(main.State,cfg.Name)!=null));
-       Pump(confirmed??(confirmed=()=>All(settings).OfType<Button>().Any(x=>x.Text=="Saxlandı ✓")),progress??(progress=()=>string.Join(" | ",All(settings).OfType<Button>().Select(x=>x.Text+":"+x.Enabled))));
+       All(settings).OfType<Button>().First(x=>x.Text=="Yadda saxla").PerformClick(); Pump(()=>People.Find(main.State,cfg.Name)!=null);
+       Pump(()=>All(settings).OfType<Button>().Any(x=>x.Text=="Saxlandı ✓"),()=>string.Join(" | ",All(settings).OfType<Button>().Select(x=>x.Text+":"+x.Enabled)));
        Check(People.Name(cfg.Name)=="Aysel Yeni Soyad","settings saves display name through server");
        var tabs=All(settings).OfType<TabControl>().Single(); tabs.SelectedIndex=2; Application.DoEvents(); SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
        var statusBox=All(settings).OfType<TextBox>().First(x=>x.AccessibleName=="Status mətni"); statusBox.Text="Komanda ilə paylaşılmış mətn statusu";
-       All(settings).OfType<Button>().First(x=>x.Text=="Status paylaş").PerformClick(); Pump(()=>People.HasStatus(cfg.Name)); Pump(status??(status=()=>All(settings).OfType<Button>().Any(x=>x.Text=="Paylaşıldı ✓")));
+       All(settings).OfType<Button>().First(x=>x.Text=="Status paylaş").PerformClick(); Pump(()=>People.HasStatus(cfg.Name)); Pump(()=>All(settings).OfType<Button>().Any(x=>x.Text=="Paylaşıldı ✓"));
        Check(People.HasStatus(cfg.Name),"status button publishes text and activates avatar ring");
        Capture(settings,Path.Combine(dir,"status-settings.png"));
        tabs.SelectedIndex=1; Application.DoEvents(); SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());

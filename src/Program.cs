@@ -139,9 +139,9 @@ namespace TaskFlow {
                         target = new ImageViewerForm(shot, "foto.png", delegate { return System.Threading.Tasks.Task.FromResult(0); });
                     } else if (view == "comment") target = new PersonCommentForm(preview.State.Members[0], null);
                     else if (view == "new") {
-                        // İndi Yeni düyməsi boş qovluğa getmir — mövcud İlk listi lent kimi tövsiyə edir (3.44).
-                        Board bPr = preview.State.Boards[0];
-                        target = new CardForm(preview, bPr, new Card { ListId = Workflow.LaneFor(bPr, "todo").Id });
+                        // Yeni düyməsi boş qovluğa getmir — mövcud İlk listi lent kimi tövsiyə edir.
+                        Board board = preview.State.Boards[0];
+                        target = new CardForm(preview, board, new Card { ListId = Workflow.LaneFor(board, "todo").Id });
                     } else if (view == "scroll") {
                         Card feedCard = preview.State.Boards[0].Cards[0];
                         // The format "x32" makes 32-digit hex ids like real file ids, for example
@@ -315,8 +315,7 @@ namespace TaskFlow {
                     var openTimer = System.Diagnostics.Stopwatch.StartNew(); target.Show(); Application.DoEvents();
                     long shownMs = openTimer.ElapsedMilliseconds;
                     Application.DoEvents(); Application.DoEvents();
-                    string openLog = args[1] + ".open.txt";
-                    System.IO.File.WriteAllText(openLog, "show=" + shownMs + "ms settle=" + openTimer.ElapsedMilliseconds + "ms");
+                    System.IO.File.WriteAllText(args[1] + ".open.txt", "show=" + shownMs + "ms settle=" + openTimer.ElapsedMilliseconds + "ms");
                     if (view == "scroll") {
                         var flow = System.Linq.Enumerable.First(System.Linq.Enumerable.OfType<SmoothFlow>(FindControls(target)), x => System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<UploadZone>(x.Controls)));
                         flow.ScrollTo(false, flow.ScrollLimit(false));
@@ -472,11 +471,10 @@ namespace TaskFlow {
                 try { cipher.Open(Convert.ToBase64String(tampered)); } catch { rejected = true; }
                 Check(rejected, "tampered packet rejected");
 
-                Func<Request, Reply> call = null;
                 using (var server = new Server("test-key-123456789", 0, path)) {
                     // Requests sent through call are marked as from Aysel. Port 0 lets the system
                     // choose a free port, which server.Port then reports.
-                    if (call == null) call = r => { r.Actor = "Aysel"; return Server.Call("127.0.0.1", server.Port, cipher, r); };
+                    Func<Request, Reply> call = r => { r.Actor = "Aysel"; return Server.Call("127.0.0.1", server.Port, cipher, r); };
                     Reply joined = call(new Request { Op = "join" });
                     Check(joined.Ok && joined.State.Members.Count == 1, "LAN join and persistence");
                     var board = joined.State.Boards[0];

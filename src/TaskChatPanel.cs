@@ -42,7 +42,7 @@ namespace TaskFlow
                 // The send button is disabled for the whole await so a double click or a repeated
                 // Ctrl+Enter cannot post the same message twice. It is re-enabled only if the
                 // panel still exists, because the await can end after the panel is disposed.
-                string text = input.Text.Trim(); if (text.Length == 0) return; send.Enabled = false; try { Request request = new Request { Op = "chat", BoardId = boardId, Target = cardId, Text = text, Mentions = Mentions(text, main.State) }; await main.Execute(request); input.Clear(); suggestions.Hide(); } catch (Exception exception) { Theme.Error(exception); } finally { if (!IsDisposed) send.Enabled = true; }
+                string text = input.Text.Trim(); if (text.Length == 0) return; send.Enabled = false; try { await main.Execute(new Request { Op = "chat", BoardId = boardId, Target = cardId, Text = text, Mentions = Mentions(text, main.State) }); input.Clear(); suggestions.Hide(); } catch (Exception exception) { Theme.Error(exception); } finally { if (!IsDisposed) send.Enabled = true; }
             }, true);
             send.SetBounds(220, 84, 110, 36); send.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             composer.Controls.Add(send);
@@ -143,7 +143,7 @@ namespace TaskFlow
                 {
                     // Revision sends the version the user saw when editing began, so the executor
                     // can match the edit against that version of the message.
-                    using (MessageEditForm form = new MessageEditForm(m.Text)) if (form.ShowDialog(FindForm()) == DialogResult.OK) { try { Request request = new Request { Op = "editChat", BoardId = boardId, Target = cardId, Extra = m.Id, Revision = m.Version, Text = form.Value, Mentions = Mentions(form.Value, main.State) }; await main.Execute(request); } catch (Exception exception) { Theme.Error(exception); } }
+                    using (MessageEditForm form = new MessageEditForm(m.Text)) if (form.ShowDialog(FindForm()) == DialogResult.OK) { try { await main.Execute(new Request { Op = "editChat", BoardId = boardId, Target = cardId, Extra = m.Id, Revision = m.Version, Text = form.Value, Mentions = Mentions(form.Value, main.State) }); } catch (Exception exception) { Theme.Error(exception); } }
                 }, cache, save);
                 messages.Controls.Add(bubble);
             }
